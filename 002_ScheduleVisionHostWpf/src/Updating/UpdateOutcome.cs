@@ -1,0 +1,31 @@
+namespace ScheduleVision.Host.Wpf.Updating;
+
+/// <summary>
+/// The user-visible result of an update.
+/// </summary>
+internal enum UpdateOutcome
+{
+    /// <summary>The update was applied.</summary>
+    Applied,
+
+    /// <summary>The update was rolled back to the previous release.</summary>
+    RolledBack,
+
+    /// <summary>The update failed and nothing was applied.</summary>
+    Failed
+}
+
+/// <summary>
+/// Why a payload could not be delivered.
+/// </summary>
+internal enum UpdateDownloadFailure
+{
+    /// <summary>
+    /// None is the value when a download succeeded; the other values map to the DownloadFailed,
+    /// DownloadWriteFailed and DownloadHashMismatch check outcomes.
+    /// </summary>
+    None,
+    Transfer,
+    Write,
+    HashMismatch
+}

@@ -1,0 +1,21 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using ScheduleAnalysis.Model;
+using ScheduleVisualization.Contracts;
+using SchedulePlan.Model;
+
+namespace ScheduleVisualization.Pdm;
+
+internal readonly record struct PdmSegment(string Text, PdmTone Tone);
+
+internal sealed record PdmBuildOptions(
+    bool ShowActualProgress = false,
+    DateTime? ReportDate = null,
+    TaskTooltipKind TooltipKind = TaskTooltipKind.Simple)
+{
+    /// <summary>
+    /// Shared default instance. Records are immutable, so callers derive variants with "with"
+    /// instead of changing this one.
+    /// </summary>
+    public static PdmBuildOptions Default { get; } = new();
+}
