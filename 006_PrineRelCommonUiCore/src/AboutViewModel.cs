@@ -93,7 +93,7 @@ public sealed class AboutViewModel
 		ArgumentNullException.ThrowIfNull(row);
 		// Only Email rows try the mail client; every other kind, including any future kind, falls
 		// through to copying the value.
-		var feedback = row.Kind == ContactChannelKind.Email ? OpenMail(row.Value) : CopyText(row.Value);
+		var feedback = row.Kind == ContactChannelKind.OpenMail ? OpenMail(row.Value) : CopyText(row.Value);
 		// Feedback is written after the action finishes, so a failed copy or launch still leaves a
 		// visible result on the clicked row.
 		SetFeedback(row, feedback);

@@ -53,7 +53,7 @@ public sealed class ContactRow : INotifyPropertyChanged
 	public event PropertyChangedEventHandler? PropertyChanged;
 
 	/// <summary>动作提示（U-3 点击能响应即可——指在行上即为"能点被响应"的可读承诺）：邮箱条目为发邮件、其余为复制；随 <see cref="Kind"/> 只读派生，无运行时变化。</summary>
-	public string DisplayText => Kind == ContactChannelKind.Email ? ContactActionResolver.MailHint : ContactActionResolver.CopyHint;
+	public string DisplayText => Kind == ContactChannelKind.OpenMail ? ContactActionResolver.MailHint : ContactActionResolver.CopyHint;
 
 	/// <summary>控制台回读。</summary>
 	public override string ToString() => Label + " " + DisplayText;

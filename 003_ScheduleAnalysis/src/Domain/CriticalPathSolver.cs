@@ -224,21 +224,21 @@ internal static class CriticalPathSolver
     {
         switch (kind)
         {
-            case DependencyKind.Fs:
+            case DependencyKind.FinishToStart:
                 // FS example: successor LS Tue 09:00 with 1h lag gives a predecessor LF of Tue
                 // 08:00 working time. LS is that LF minus the predecessor's duration.
                 return successorLs is { } fsSuccessorLs
                     ? (WorkingCalendar.Subtract(WorkingCalendar.Subtract(fsSuccessorLs, lag), predecessorDuration), WorkingCalendar.Subtract(fsSuccessorLs, lag))
                     : (null, null);
-            case DependencyKind.Ss:
+            case DependencyKind.StartToStart:
                 return successorLs is { } ssSuccessorLs
                     ? (WorkingCalendar.Subtract(ssSuccessorLs, lag), WorkingCalendar.Advance(WorkingCalendar.Subtract(ssSuccessorLs, lag), predecessorDuration))
                     : (null, null);
-            case DependencyKind.Ff:
+            case DependencyKind.FinishToFinish:
                 return successorLf is { } ffSuccessorLf
                     ? (WorkingCalendar.Subtract(WorkingCalendar.Subtract(ffSuccessorLf, lag), predecessorDuration), WorkingCalendar.Subtract(ffSuccessorLf, lag))
                     : (null, null);
-            case DependencyKind.Sf:
+            case DependencyKind.StartToFinish:
                 return successorLf is { } sfSuccessorLf
                     ? (WorkingCalendar.Subtract(sfSuccessorLf, lag), WorkingCalendar.Advance(WorkingCalendar.Subtract(sfSuccessorLf, lag), predecessorDuration))
                     : (null, null);

@@ -27,10 +27,6 @@ public sealed record ScheduleParseResult(
     IReadOnlyList<ScheduleIssue> Issues,
     string Source);
 
-/// <summary>坏任务会成为 Schedule 中标 IsInvalid 的任务；
-/// 一个软性错误产生一个带可读消息的 Issue，而不是一次失败。</summary>
-public sealed record ScheduleIssue(ScheduleIssueKind Kind, string Message);
-
 /// <summary>
 /// The first three kinds produce Failed results. The remaining kinds describe soft problems inside
 /// a successful parse.

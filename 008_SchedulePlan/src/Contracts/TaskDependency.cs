@@ -11,12 +11,3 @@ public enum DependencyKind
     StartToFinish,
     StartToStart,
 }
-
-/// <summary>
-/// 与 <see cref="TaskDto"/> 一同存储——从不扁平化为每任务的单个后继列表（sc:002 V6）。
-/// </summary>
-public sealed record DependencyDto(
-    int PredecessorUid,
-    int SuccessorUid,
-    DependencyKind Type,
-    int LagMinutes);
