@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using ScheduleAnalysis.DependencyInjection;
 using SchedulePlan.DependencyInjection;
+using ScheduleVisualization.DependencyInjection;
 
 namespace ScheduleVision.Tests;
 
@@ -10,7 +11,7 @@ internal static class TestData
     public static string Plan => Path.Combine(AppContext.BaseDirectory, "Data", "plan.xml");
 
     public static ServiceProvider Services() =>
-        new ServiceCollection().AddSchedulePlan().AddScheduleAnalysis().BuildServiceProvider();
+        new ServiceCollection().AddSchedulePlan().AddScheduleAnalysis().AddScheduleVisualization().BuildServiceProvider();
 
     /// <summary>A fresh folder under the system temp folder.</summary>
     public static string TempFolder()

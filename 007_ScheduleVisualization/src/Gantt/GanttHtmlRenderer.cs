@@ -75,6 +75,15 @@ internal static partial class GanttHtmlRenderer
     {
         // Lays out the schedule with the configured WBS grouping level and zoom, then delegates.
         // Callers that already hold a layout use the overload below so the layout is not rebuilt.
+        // A plan without any dated task has no time axis: it gets a placeholder page instead.
+        if (!schedule.Tasks.Any(t => t.Start.HasValue && t.Finish.HasValue))
+        {
+            return HtmlShellBuilder.Build(
+                (schedule.Project.Name ?? "计划") + " · 甘特图",
+                ThemeCatalog.ToCssVariables(ThemeCatalog.For(options.Theme)) + ThemeCatalog.WorkBodySelector() + PageFrameCss.Body(),
+                "<div class=\"app\"><div class=\"meta\">计划中没有任何带日期的任务，无法绘制甘特图。</div></div>",
+                string.Empty);
+        }
         var layout = GanttLayoutEngine.Build(schedule, options.WbsGroupLevel, options.ZoomPercent);
         return BuildHtml(schedule, analysis, options, layout);
     }
@@ -120,8 +129,8 @@ internal static partial class GanttHtmlRenderer
         sb.Append(".gantt .scale-band{font-weight:600;font-size:13px;color:var(--sv-text);padding:1px 0}");
         sb.Append(".gantt .block{font-size:11px;font-weight:500;color:var(--sv-text)}");
         sb.Append(".svg-host{display:block}");
-        sb.Append(".svg-host line.link{stroke:var(--sv-muted);stroke-width:1;fill:none;opacity:0.85}");
-        sb.Append(".svg-host line.link.critical{stroke:var(--sv-critical);opacity:1}");
+        sb.Append(".svg-host path.link{stroke:var(--sv-muted);stroke-width:1;fill:none;opacity:0.85}");
+        sb.Append(".svg-host path.link.critical{stroke:var(--sv-critical);opacity:1}");
         sb.Append(".svg-host polygon.arrow{fill:var(--sv-muted)}");
         sb.Append(".svg-host polygon.arrow.critical{fill:var(--sv-critical)}");
         sb.Append(".svg-host line.data-date{stroke:var(--sv-critical);stroke-width:")

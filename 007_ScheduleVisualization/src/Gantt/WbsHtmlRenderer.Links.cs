@@ -81,7 +81,7 @@ internal static partial class GanttHtmlRenderer
     private static void AppendOrthoPath(StringBuilder sb, LinkSpan span, ChartCoordinateMapper mapper)
     {
         double unit = 1d / mapper.PxPerDay;
-        string style = $"transform:translateX({mapper.LeftGutterCss}) scaleX(var({ChartCoordinateMapper.PxPerDayCssVariable}))";
+        string style = $"transform:translateX({mapper.LeftGutterCss}) scaleX(var({ChartCoordinateMapper.PxPerDayVar}))";
         // non-scaling-stroke keeps the 1px stroke from being stretched by scaleX.
         string nonScaling = "fill=\"none\" stroke=\"var(--sv-muted)\" stroke-width=\"1\" opacity=\"0.55\" vector-effect=\"non-scaling-stroke\" style=\"" + style + "\"";
         // A direct elbow is used when the successor starts more than DirectLinkGapPx' worth (4px)
@@ -192,7 +192,7 @@ internal static partial class GanttHtmlRenderer
         StringBuilder sb, IReadOnlyList<(DateTime Moment, double Y)> points, ChartCoordinateMapper mapper)
     {
         string pts = string.Join(" ", points.Select(p => Num(mapper.DaysFromStart(p.Moment)) + "," + Num(p.Y)));
-        sb.Append($"<polyline points=\"{pts}\" class=\"progress-front\" style=\"transform:translateX({mapper.LeftGutterCss}) scaleX(var({ChartCoordinateMapper.PxPerDayCssVariable}))\" vector-effect=\"non-scaling-stroke\"/>");
+        sb.Append($"<polyline points=\"{pts}\" class=\"progress-front\" style=\"transform:translateX({mapper.LeftGutterCss}) scaleX(var({ChartCoordinateMapper.PxPerDayVar}))\" vector-effect=\"non-scaling-stroke\"/>");
     }
 
     private static void AppendFrontDots(StringBuilder sb, IReadOnlyList<(DateTime Moment, double Y)> points, ChartCoordinateMapper mapper)

@@ -33,7 +33,7 @@ internal static partial class GanttHtmlRenderer
         // bottom edge. For an 18px bar it is 6px high at centerY+6.
         double stripHeight = Math.Max(MinStripWidthPx, barHeight / StripHeightDivisor);
         double stripY = centerY + (barHeight - stripHeight) / 2;
-        string tipForAttr = options.TooltipKind == TooltipKind.None ? string.Empty : $" data-tipfor=\"d{row.TaskUid}\"";
+        string tipForAttr = options.TooltipKind == TaskTooltipKind.None ? string.Empty : $" data-tipfor=\"d{row.TaskUid}\"";
 
         if (task.ActualStart.HasValue)
         {

@@ -67,7 +67,7 @@ internal static partial class PdmHtmlRenderer
                     succLeftX: plan.Succ.Xpx);
                 // Merged is true only when a detour was actually needed. A null arm means the
                 // straight run at predY is unobstructed.
-                result[i] = new LinkDetour(arm is not null, arm);
+                result[i] = new LinkDetour(arm is not null, arm, null);
             }
             else
             {

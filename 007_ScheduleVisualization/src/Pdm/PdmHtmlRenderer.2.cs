@@ -29,7 +29,7 @@ static partial class PdmHtmlRenderer
             var dx = xs[m.Index];
             var dyPx = ExitDy(exitDy, m.Index);
             var dyAccessPx = ExitDy(accessDy, m.Index);
-            worst = Math.Min(worst, LineBoxClearanceOf(m.Plan, dx, dyPx, dyAccessPx, detours[m.Index], anchors).Gap);
+            worst = Math.Min(worst, LineBoxClearanceOf(m.Plan, dx, dyPx, dyAccessPx, detours[m.Index], anchors).Stretch);
         }
         return worst;
     }

@@ -1,6 +1,4 @@
 using SchedulePlan;
-using ScheduleAnalysis.Cpm;
-using ScheduleAnalysis.Float;
 
 namespace ScheduleVisualization.Pdm;
 
@@ -405,7 +403,7 @@ internal static partial class PdmHtmlRenderer
             result[members[k].Idx] = values[k];
             // The turn is read out, changed and stored back so that `placed` itself sees the new
             // X, keeping later crossing tests in step with `result`.
-            PlacedTurn p = placed[members[k].Idx]; p.X = values[k]; placed[members[k].Idx] = p;
+            placed[members[k].Idx] = placed[members[k].Idx] with { X = values[k] };
         }
 
         return true;

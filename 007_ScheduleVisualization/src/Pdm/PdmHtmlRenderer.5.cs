@@ -212,7 +212,7 @@ internal static partial class PdmHtmlRenderer
             plans, slotXs, accessDy, detours, anchors,
             0, GlobalMinParallelGap(plans, slotXs, edy, accessDy, detours),
             TotalUngappedCrossings(plans, slotXs, edy, accessDy, detours),
-            MinLineBoxClearance(plans, slotXs, edy, accessDy, detours, anchors).Worst,
+            MinLineBoxClearance(plans, slotXs, edy, accessDy, detours, anchors).Stretch,
             OverlapPairCount(plans, slotXs, edy, accessDy, detours));
 
         foreach (var group in FanOutGroups(plans).Where(m => IsEligibleGroup(m, detours)))
@@ -227,7 +227,7 @@ internal static partial class PdmHtmlRenderer
             MirrorExitOrder(group, edy, trial);
             // The gate is reused across groups, and only its group crossing count is reset per
             // group.
-            gate.GroupCrossings = before;
+            gate = gate with { GroupCrossings = before };
             // The swap is only kept when it strictly wins this group and leaves every
             // whole-window cost no worse.
             if (AcceptsExitSwap(group, trial, gate))
@@ -248,7 +248,7 @@ internal static partial class PdmHtmlRenderer
         => GroupCrossingCount(members, gate.SlotXs, trial, gate.AccessDy, gate.Detours) < gate.GroupCrossings
             && GlobalMinParallelGap(gate.Plans, gate.SlotXs, trial, gate.AccessDy, gate.Detours) >= gate.Gap0 - ClearanceEps
             && TotalUngappedCrossings(gate.Plans, gate.SlotXs, trial, gate.AccessDy, gate.Detours) <= gate.Ungap0
-            && MinLineBoxClearance(gate.Plans, gate.SlotXs, trial, gate.AccessDy, gate.Detours, gate.Anchors).Worst >= gate.Box0 - ClearanceEps
+            && MinLineBoxClearance(gate.Plans, gate.SlotXs, trial, gate.AccessDy, gate.Detours, gate.Anchors).Stretch >= gate.Box0 - ClearanceEps
             && OverlapPairCount(gate.Plans, gate.SlotXs, trial, gate.AccessDy, gate.Detours) <= gate.Overlap0;
 
     /// <summary>
@@ -292,7 +292,7 @@ internal static partial class PdmHtmlRenderer
         // exit-swap gate.
         double gap0 = GlobalMinParallelGap(plans, xs, edy, acc, ds);
         int ungap0 = TotalUngappedCrossings(plans, xs, edy, acc, ds);
-        double box0 = MinLineBoxClearance(plans, xs, edy, acc, ds, anchors).Worst;
+        double box0 = MinLineBoxClearance(plans, xs, edy, acc, ds, anchors).Stretch;
 
         foreach (var members in FanOutGroups(plans))
         {

@@ -66,7 +66,7 @@ internal static partial class PdmHtmlRenderer
         return GroupCrossingCount(ctx.Members, trial.SlotXs, trial.ExitDy, trial.AccessDy, trial.Detours) < ctx.Before
                && GlobalMinParallelGap(ctx.Plans, trial.SlotXs, trial.ExitDy, trial.AccessDy, trial.Detours) >= ctx.Gap0 - ClearanceEps
                && TotalUngappedCrossings(ctx.Plans, trial.SlotXs, trial.ExitDy, trial.AccessDy, trial.Detours) <= ctx.Ungap0
-               && MinLineBoxClearance(ctx.Plans, trial.SlotXs, trial.ExitDy, trial.AccessDy, trial.Detours, ctx.Anchors).Clearance
+               && MinLineBoxClearance(ctx.Plans, trial.SlotXs, trial.ExitDy, trial.AccessDy, trial.Detours, ctx.Anchors).Stretch
                    >= ctx.Box0 - ClearanceEps;
     }
 

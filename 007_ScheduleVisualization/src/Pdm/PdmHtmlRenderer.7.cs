@@ -115,7 +115,7 @@ internal static partial class PdmHtmlRenderer
     {
         // Plain text is written without a tspan. Early and Late segments are wrapped in a tspan
         // that carries the tone class. All text is HTML-escaped either way.
-        if (segment.Tone == PdmTone.Plain)
+        if (segment.Tone == PdmTone.None)
         {
             sb.Append(Html(segment.Text));
             return;

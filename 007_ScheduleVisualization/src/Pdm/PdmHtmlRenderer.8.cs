@@ -112,13 +112,4 @@ internal static partial class PdmHtmlRenderer
         int Ungap0,
         double Box0,
         int Overlap0);
-
-    /// <summary>One improving transposition's accepted state, frozen once and
-    /// shared by its lifting trials so a rejected lift never revalues the
-    /// current state.</summary>
-    internal readonly partial record struct LiftTrial(
-        double[] StackedRailYs,
-        double[] WindowYFs,
-        LinkDetour[] StackedDetours,
-        double[] WindowNearLaneYFs);
 }

@@ -1,6 +1,3 @@
-using pdm_blazor_ts.Model;
-using ScheduleVisualization.Latches;
-
 namespace ScheduleVisualization.Pdm;
 
 internal static partial class PdmHtmlRenderer
@@ -22,7 +19,7 @@ internal static partial class PdmHtmlRenderer
     /// </summary>
     internal readonly record struct LiftContext(
         IReadOnlyList<LinkPlan> Plans,
-        List<(LinkPlan L, int I)> Members,
+        List<(LinkPlan Plan, int Index)> Members,
         IReadOnlyList<NodeAnchor> Anchors,
         IReadOnlyDictionary<(double Hi, double Lo), double> Bands,
         double Gap0,

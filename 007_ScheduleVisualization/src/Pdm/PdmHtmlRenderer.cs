@@ -41,6 +41,36 @@ internal static partial class PdmHtmlRenderer
     }
 
     /// <summary>
+    /// The predecessor exit offset of every link, the mirror of <see cref="AssignAccessOffsets"/>.
+    /// Links sharing a predecessor are dealt spaced y-lanes in fan-out order (successor row,
+    /// successor x, index), anchored on the group's average side of its successors. It reads
+    /// nothing but the plans, so <see cref="ApproachYs"/> can recompute it.
+    /// </summary>
+    internal static double[] AssignExitOffsets(IReadOnlyList<LinkPlan> plans)
+    {
+        var offsets = new double[plans.Count];
+        foreach (var group in plans.Select((plan, index) => (plan, index))
+                     .GroupBy(x => x.plan.Dep.PredecessorUid))
+        {
+            var members = group.OrderBy(x => x.plan.Succ.CenterY)
+                .ThenBy(x => x.plan.Succ.Xpx)
+                .ThenBy(x => x.index)
+                .ToList();
+            var anchor = members.Average(x => ApproachSign(x.plan.Succ.CenterY, x.plan.Pred.CenterY)) * 12d;
+            AssignZoneOffsets(members, anchor, offsets);
+        }
+
+        return offsets;
+    }
+
+    /// <summary>
+    /// One link's offset from a per-link offset list (exit or access lanes); 0 when no list was
+    /// given.
+    /// </summary>
+    internal static double ExitDy(IReadOnlyList<double>? offsets, int index) =>
+        offsets is null ? 0d : offsets[index];
+
+    /// <summary>
     /// The sign of a link's lane fan relative to its successor: below it fans down, above it
     /// fans up, level with it fans out from the node's centre (sign 0).
     /// </summary>
@@ -111,7 +141,7 @@ internal static partial class PdmHtmlRenderer
         // Single-line milestone access is re-centred here and again after lifting, because lifting
         // returns fresh access offsets.
         accessOffsets = CenterSingleMilestoneAccess(plans, accessOffsets);
-        columns = ResolveHorizontalOverlaps(
+        accessOffsets = ResolveHorizontalOverlaps(
             plans, columns, exitOffsets, detours, accessOffsets, singleMilestoneLinks);
         detours = AvoidDetourCrossings(plans, columns, exitOffsets, accessOffsets, detours, anchorValues);
         // A rejected alternative is undone whole, columns and detours together.
@@ -136,20 +166,18 @@ internal static partial class PdmHtmlRenderer
         var lifted = LiftFanOutOverObstacles(
             plans, exitOffsets, columns, detours, accessOffsets, anchorValues,
             CorridorLabelBands(plans, minutesPerDay));
-        exitOffsets = lifted.exitOffsets;
-        columns = lifted.columns;
-        detours = lifted.detours;
-        accessOffsets = lifted.accessOffsets;
+        exitOffsets = lifted.ExitDy;
+        columns = lifted.Xs;
+        detours = lifted.Detours;
+        accessOffsets = lifted.AccessDy;
         accessOffsets = CenterSingleMilestoneAccess(plans, accessOffsets);
         var collinear = ResolveCollinearOverlaps(
             plans, columns, exitOffsets, accessOffsets, detours, singleMilestoneLinks);
-        exitOffsets = collinear.exitOffsets;
-        accessOffsets = collinear.accessOffsets;
+        exitOffsets = collinear.ExitDy;
+        accessOffsets = collinear.AccessDy;
         columns = ResolveVerticalColumnOverlaps(
             plans, columns, exitOffsets, accessOffsets, detours, anchorValues, minutesPerDay);
-        var exitOrderUpdate = ScheduleExitOrder(plans, exitOffsets, detours);
-        exitOffsets = exitOrderUpdate.exitOffsets;
-        detours = exitOrderUpdate.detours;
+        exitOffsets = SwapFanOutExitOrder(plans, exitOffsets, columns, detours, accessOffsets, anchorValues);
         var minOffsetPerSuccessor = MinAccessOffsetPerSuccessor(plans, accessOffsets);
         var turns = BuildTurns(plans, columns, accessOffsets, detours, exitOffsets);
         var lags = new List<LagPlacement>();

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ScheduleAnalysis.Model;
 using ScheduleVisualization.Contracts;
-using SchedulePlan.Model;
 
 namespace ScheduleVisualization.Pdm;
 

@@ -50,7 +50,7 @@ internal static class PdmLayoutEngine
     public const double SmallFontSizePx = 10;
 
     /// <summary>连线线宽。</summary>
-    private const double SegmentThicknessPx = 1.2;
+    internal const double SegmentThicknessPx = 1.2;
 
     public const string DaysSuffix = " \x5929"; // " 天"
     private const string DurationLabel = "\x5de5\x671f"; // 工期

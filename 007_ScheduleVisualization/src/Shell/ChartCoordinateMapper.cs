@@ -204,7 +204,7 @@ namespace ScheduleVisualization.Shell
         }
 
         /// <summary>像素值统一输出：最多 4 位小数，固定区域性。</summary>
-        private static string Num(double value)
+        internal static string Num(double value)
         {
             // Invariant culture keeps '.' as the CSS decimal separator on any locale. Values are
             // rounded to four decimals with trailing zeros dropped, so 5.471956 becomes "5.472".

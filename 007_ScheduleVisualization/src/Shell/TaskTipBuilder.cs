@@ -5,7 +5,7 @@ using ScheduleAnalysis.Contracts;
 using ScheduleVisualization.Contracts;
 using SchedulePlan.Contracts;
 
-using RowPair = (string Key, string Value);
+using RowPair = (string Label, string Value);
 
 /// <summary>任务信息气泡的组装点。</summary>
 internal static class TaskTipBuilder {
@@ -70,7 +70,7 @@ internal static class TaskTipBuilder {
 		var sb = new System.Text.StringBuilder();
 		sb.Append(Escape(tip.Title));
 		foreach (var pair in tip.Rows) {
-			sb.Append(TipRowSeparator).Append(Escape(pair.Key)).Append(TipPairSeparator).Append(Escape(pair.Value));
+			sb.Append(TipRowSeparator).Append(Escape(pair.Label)).Append(TipPairSeparator).Append(Escape(pair.Value));
 		}
 		return sb.ToString();
 	}

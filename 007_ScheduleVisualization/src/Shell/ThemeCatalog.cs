@@ -39,8 +39,8 @@ internal static class ThemeCatalog {
 	public static ThemeTokens For(ThemeKind kind) => kind == ThemeKind.Dashboard ? Dashboard : Work;
 
 	/// <summary>
-	/// Only the colours listed here are emitted. The three Fill tokens and Name never reach the
-	/// CSS.
+	/// Every colour is emitted, the three state fills (--sv-fill-doing/-done/-late) included;
+	/// only Name never reaches the CSS.
 	/// </summary>
 	public static string ToCssVariables(ThemeTokens tokens) =>
 		$":root{{" +
@@ -57,6 +57,9 @@ internal static class ThemeCatalog {
 		$"--sv-accent:{tokens.Accent};" +
 		$"--sv-band-a:{tokens.WbsBandA};" +
 		$"--sv-band-b:{tokens.WbsBandB};" +
+		$"--sv-fill-doing:{tokens.FillDoing};" +
+		$"--sv-fill-done:{tokens.FillDone};" +
+		$"--sv-fill-late:{tokens.FillLate};" +
 		$"}}";
 
 	/// <summary>

@@ -1,5 +1,3 @@
-using ScheduleVisualization.Shell.Services;
-
 namespace ScheduleVisualization.Shell;
 
 /// <summary>时间梯度尺的纯计算逻辑（无 WPF 依赖，可单测）。</summary>

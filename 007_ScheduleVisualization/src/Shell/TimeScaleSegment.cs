@@ -1,5 +1,3 @@
-using ScheduleVisualization.Shell.Services;
-
 namespace ScheduleVisualization.Shell;
 
 /// <summary>时间梯度尺的一个颜色分段（落在某年 / 某月之内）。<see cref="Layer"/> 区分年层 / 月层。</summary>

@@ -22,7 +22,7 @@ internal static class WbsGrouper
     {
         // Levels of zero or below are treated as level 1.
         var safeLevel = Math.Max(1, level);
-        var isFallbackFlat = model.Source == WbsSource.OutlineFallback;
+        var isFallbackFlat = model.Source == WbsSource.FlatBuckets;
         return isFallbackFlat
             ? GroupFlatBuckets(model, safeLevel)
             : GroupHierarchical(tasks, model, safeLevel);
