@@ -17,7 +17,6 @@ using PrineRel.CommonUi.Wpf.Views;
 using ScheduleVision.Host.Wpf.Ads;
 using ScheduleVision.Host.Wpf.Services;
 using ScheduleVision.Host.Wpf.ViewModels;
-using ScheduleVisualization.Contracts;
 
 namespace ScheduleVision.Host.Wpf;
 
@@ -584,7 +583,7 @@ public partial class MainWindow : Window
     }
 
     private ScheduleVisualization.Contracts.ThemeKind CurrentTheme =>
-        _viewModel.IsWorkTheme ? ScheduleVisualization.Contracts.ThemeKind.WorkTheme : ScheduleVisualization.Contracts.ThemeKind.Default;
+        _viewModel.IsWorkTheme ? ScheduleVisualization.Contracts.ThemeKind.Work : ScheduleVisualization.Contracts.ThemeKind.Dashboard;
 
     /// <summary>悬浮显示图例。</summary>
     private void Legend_MouseEnter(object sender, MouseEventArgs e)

@@ -25,14 +25,14 @@ internal static class AdPageRenderer
     /// are mapped here.
     /// </summary>
     internal static string ThemeClassFor(ThemeKind theme) =>
-        theme == ThemeKind.Light ? LightThemeClass : DarkThemeClass;
+        theme == ThemeKind.Work ? LightThemeClass : DarkThemeClass;
 
     /// <summary>
     /// Light gets multiply so the white card blends into a light canvas. Every other theme gets
     /// normal.
     /// </summary>
     internal static string BlendModeFor(ThemeKind theme) =>
-        theme == ThemeKind.Light ? MultiplyBlend : NormalBlend;
+        theme == ThemeKind.Work ? MultiplyBlend : NormalBlend;
 
     /// <summary>
     /// 主题令牌（#RRGGBB）到画笔色的换算。

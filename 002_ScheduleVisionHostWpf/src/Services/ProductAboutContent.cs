@@ -28,8 +28,8 @@ internal static class ProductAboutContent
         new(
             WindowTitle: WindowTitle,
             ProductName: ProductName,
-            VersionText: AboutDefaults.VersionTextOf(typeof(ProductAboutContent).Assembly),
-            DetailText: AutoUpdateCopy.Describe(Description, supportsAutoUpdate));
+            ProductVersion: AboutDefaults.VersionTextOf(typeof(ProductAboutContent).Assembly),
+            Description: AutoUpdateCopy.Describe(Description, supportsAutoUpdate));
 
     /// <summary>
     /// Built once, when the type is first used; later changes to the inputs are not reflected.

@@ -2,7 +2,7 @@ namespace ScheduleVision.Host.Wpf.Updating;
 
 /// <summary>
 /// Writes a payload over the installation. The live implementation is
-/// <see cref="FileReplacer"/>.
+/// <see cref="AtomicFileReplacer"/>.
 /// </summary>
 internal interface IFileReplacer
 {

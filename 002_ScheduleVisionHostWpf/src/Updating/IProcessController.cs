@@ -2,7 +2,7 @@ namespace ScheduleVision.Host.Wpf.Updating;
 
 /// <summary>
 /// The narrow slice of <c>System.Diagnostics.Process</c> that the install orchestration
-/// relies on. The production implementation is <see cref="ProcessController"/>.
+/// relies on. The production implementation is <see cref="SystemProcessController"/>.
 /// </summary>
 internal interface IProcessController
 {

@@ -27,7 +27,7 @@ internal sealed class UpdateCoordinator
         this.eventLog = eventLog;
     }
 
-    internal async Task<bool> TryUpdateAsync(string localVersion, string currentExePath, int currentProcessId, CancellationToken cancellationToken)
+    internal async Task<bool> TryUpdateAsync(string localVersion, string currentExePath, int currentProcessId, CancellationToken cancellationToken = default)
     {
         // 1. 检查远端清单；分类结果落 trace。
         var check = await checker.CheckAsync(localVersion, cancellationToken);

@@ -1,11 +1,5 @@
 namespace ScheduleVision.Host.Wpf.Updating;
 
-// 下载抽象：把清单指向的安装包下载到目标路径，返回下载结果。
-internal interface IUpdateDownloader
-{
-    Task<UpdateDownloadResult> DownloadAsync(UpdateManifest manifest, string destinationPath, CancellationToken cancellationToken);
-}
-
 // 下载结果：成功 Path 非空；失败 Path 为 null 且 Failure 说明原因。
 internal sealed record UpdateDownloadResult(string? Path, UpdateDownloadFailure Failure);
 

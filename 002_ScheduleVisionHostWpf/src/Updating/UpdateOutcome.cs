@@ -14,18 +14,3 @@ internal enum UpdateOutcome
     /// <summary>The update failed and nothing was applied.</summary>
     Failed
 }
-
-/// <summary>
-/// Why a payload could not be delivered.
-/// </summary>
-internal enum UpdateDownloadFailure
-{
-    /// <summary>
-    /// None is the value when a download succeeded; the other values map to the DownloadFailed,
-    /// DownloadWriteFailed and DownloadHashMismatch check outcomes.
-    /// </summary>
-    None,
-    Transfer,
-    Write,
-    HashMismatch
-}
