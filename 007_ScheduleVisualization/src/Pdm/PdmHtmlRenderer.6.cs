@@ -151,7 +151,7 @@ internal static partial class PdmHtmlRenderer
             : obstacles.Max(ObstacleBottom) + 12d;
         var seen = new List<double>();
         // Append writes into seen; the order of the En calls sets the order of preference, and
-        // later duplicates are presumably dropped.
+        // later duplicates are dropped.
         void En(double v) => Append(seen, v);
         En(beyond);
         En(above ? lo : hi);

@@ -55,8 +55,10 @@ internal static partial class PdmHtmlRenderer
                 string.Empty);
         }
 
-        // A mapper of one day over the base 10 px only lends the page its :root zoom variables.
-        var zoomCss = new ChartCoordinateMapper(DateTime.MinValue, DateTime.MinValue.AddDays(1), ChartMetrics.PxPerDay).CssVariables();
+        // A mapper of one day over the zoomed px-per-day only lends the page its :root zoom
+        // variables, so the page opens at the options' zoom as the Gantt page does.
+        var pxPerDay = ChartMetrics.PxPerDay * Math.Clamp(options.ZoomPercent, ChartMetrics.MinZoomPercent, ChartMetrics.MaxZoomPercent) / 100d;
+        var zoomCss = new ChartCoordinateMapper(DateTime.MinValue, DateTime.MinValue.AddDays(1), pxPerDay).CssVariables();
         var css = themeCss + "\n" + zoomCss + PageFrameCss.Body() + PageFrameCss.Tooltip()
             + ".svg-host{display:block}" + NodeCss() + LinkCss() + LegendCss();
         var width = layout.ContentWidthPx;
