@@ -78,11 +78,8 @@ internal static partial class GanttHtmlRenderer
         // A plan without any dated task has no time axis: it gets a placeholder page instead.
         if (!schedule.Tasks.Any(t => t.Start.HasValue && t.Finish.HasValue))
         {
-            return HtmlShellBuilder.Build(
-                (schedule.Project.Name ?? "计划") + " · 甘特图",
-                ThemeCatalog.ToCssVariables(ThemeCatalog.For(options.Theme)) + ThemeCatalog.WorkBodySelector() + PageFrameCss.Body(),
-                "<div class=\"app\"><div class=\"meta\">计划中没有任何带日期的任务，无法绘制甘特图。</div></div>",
-                string.Empty);
+            return HtmlShellBuilder.Placeholder(
+                (schedule.Project.Name ?? "计划") + " · 甘特图", options.Theme, "计划中没有任何带日期的任务，无法绘制甘特图。");
         }
         var layout = GanttLayoutEngine.Build(schedule, options.WbsGroupLevel, options.ZoomPercent);
         return BuildHtml(schedule, analysis, options, layout);

@@ -47,19 +47,16 @@ internal static partial class PdmHtmlRenderer
         var buildOptions = new PdmBuildOptions(options.ShowActualProgress, options.ReportDate, options.TooltipKind);
         var layout = PdmLayoutEngine.Build(schedule, options.WbsGroupLevel, analysis, buildOptions);
         var title = (schedule.Project.Name ?? "计划") + " · 网络图";
-        var themeCss = ThemeCatalog.ToCssVariables(ThemeCatalog.For(options.Theme)) + ThemeCatalog.WorkBodySelector();
         if (layout is null)
         {
-            return HtmlShellBuilder.Build(title, themeCss + PageFrameCss.Body(),
-                "<div class=\"app\"><div class=\"meta\">计划中没有任何带日期的任务，无法绘制网络图。</div></div>",
-                string.Empty);
+            return HtmlShellBuilder.Placeholder(title, options.Theme, "计划中没有任何带日期的任务，无法绘制网络图。");
         }
 
         // A mapper of one day over the zoomed px-per-day only lends the page its :root zoom
         // variables, so the page opens at the options' zoom as the Gantt page does.
         var pxPerDay = ChartMetrics.PxPerDay * Math.Clamp(options.ZoomPercent, ChartMetrics.MinZoomPercent, ChartMetrics.MaxZoomPercent) / 100d;
         var zoomCss = new ChartCoordinateMapper(DateTime.MinValue, DateTime.MinValue.AddDays(1), pxPerDay).CssVariables();
-        var css = themeCss + "\n" + zoomCss + PageFrameCss.Body() + PageFrameCss.Tooltip()
+        var css = ThemeCatalog.ToCssVariables(ThemeCatalog.For(options.Theme)) + ThemeCatalog.WorkBodySelector() + "\n" + zoomCss + PageFrameCss.Body() + PageFrameCss.Tooltip()
             + ".svg-host{display:block}" + NodeCss() + LinkCss() + LegendCss();
         var width = layout.ContentWidthPx;
         var height = layout.Bands.Sum(PdmLayoutEngine.BandHeightPx) + HeaderRowPx;

@@ -1,4 +1,5 @@
 using System.Text;
+using ScheduleVisualization.Contracts;
 
 namespace ScheduleVisualization.Shell;
 
@@ -23,4 +24,11 @@ internal static class HtmlShellBuilder
         }
         return sb.Append("\n</body>\n</html>\n").ToString();
     }
+
+    /// <summary>没有可绘内容时的短占位页：主题与外壳样式加一行说明，不带脚本。</summary>
+    public static string Placeholder(string title, ThemeKind theme, string message) =>
+        Build(title,
+            ThemeCatalog.ToCssVariables(ThemeCatalog.For(theme)) + ThemeCatalog.WorkBodySelector() + PageFrameCss.Body(),
+            "<div class=\"app\"><div class=\"meta\">" + TaskTipBuilder.Escape(message) + "</div></div>",
+            string.Empty);
 }
