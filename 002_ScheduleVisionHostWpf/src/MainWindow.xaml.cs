@@ -628,9 +628,17 @@ public partial class MainWindow : Window
     /// <summary>接收进度图 WebView2 页面上报的缩放消息。</summary>
     private void OnWebMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
-        // TryGetWebMessageAsString returns null for non-string payloads, such as posted JSON
-        // objects, so those messages never change zoom.
-        string? message = e.TryGetWebMessageAsString();
+        // TryGetWebMessageAsString throws ArgumentException for non-string payloads, such as
+        // posted JSON objects; those are taken as null, so they never change zoom.
+        string? message;
+        try
+        {
+            message = e.TryGetWebMessageAsString();
+        }
+        catch (ArgumentException)
+        {
+            message = null;
+        }
         LogNavigation("msg", true, message ?? "(null)");
         if (ParseZoomPercent(message) is not { } percent)
         {

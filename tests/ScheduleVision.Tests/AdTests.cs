@@ -70,6 +70,21 @@ public class AdTests
     }
 
     [Fact]
+    public async Task Closing_while_the_config_is_fetched_keeps_the_ad_closed()
+    {
+        var page = new AnsweringPage(AdProtocol.Ready);
+        var slot = new AdSlotPresenter(new AdSlotSession(), Source(new ServingHandler(HttpStatusCode.OK, Config, TimeSpan.FromMilliseconds(200))),
+            page, () => ThemeKind.Work, () => "#F5F6FA", _ => { });
+
+        var started = slot.StartAsync();
+        slot.Dismiss();
+        await started;
+
+        Assert.Equal(AdSlotState.Dismissed, slot.State);
+        Assert.Null(page.Url);
+    }
+
+    [Fact]
     public async Task The_config_source_reads_entries_and_yields_nothing_on_failure()
     {
         var served = new ServingHandler(HttpStatusCode.OK, Config);

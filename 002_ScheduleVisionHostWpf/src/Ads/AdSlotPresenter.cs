@@ -96,6 +96,9 @@ internal sealed class AdSlotPresenter
             // The fetch has no cancellation and no timeout here. Any exception falls through to
             // the catch and becomes Failed.
             var creatives = await _source.FetchAsync(CancellationToken.None).ConfigureAwait(true);
+            // 拉取期间被关掉：停在 Dismissed，不再导航（内核初始化之后同理）
+            if (_session.Dismissed)
+                return;
             // An empty list yields null, which is treated as failure and not an empty overlay.
             var creative = Pick(creatives);
             if (creative is null)
@@ -107,6 +110,8 @@ internal sealed class AdSlotPresenter
             SetState(AdSlotState.Loading);
             // 内核初始化单独限时，卡住就认失败，绝不拖成一条永远不结束的链路。
             if (!await AwaitStageAsync(() => _bridge.EnsureAsync(environment), "浏览器内核初始化").ConfigureAwait(true))
+                return;
+            if (_session.Dismissed)
                 return;
             // NavigateAsync only starts the navigation. Whether the page loads is decided by
             // WaitForPageAsync.

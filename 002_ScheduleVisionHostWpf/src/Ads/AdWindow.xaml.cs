@@ -151,7 +151,16 @@ internal sealed partial class AdWindow : Window, IAdPageBridge
 
         AdView.CoreWebView2.WebMessageReceived += (_, args) =>
         {
-            var message = args.TryGetWebMessageAsString();
+            string? message;
+            try
+            {
+                message = args.TryGetWebMessageAsString();
+            }
+            catch (ArgumentException)
+            {
+                // 非字符串报文（对象、数字等）不属于协议，直接丢弃
+                return;
+            }
             if (message is null)
                 return;
 
