@@ -36,6 +36,20 @@ public class ScheduleAnalysisTests
     }
 
     [Fact]
+    public void A_lead_lets_the_predecessor_finish_after_the_successor_starts()
+    {
+        var schedule = new ParsedSchedule(new ProjectInfoDto("计划", ""),
+            [Task(1, Monday, 8), Task(2, Monday.AddHours(4), 8)],
+            [new DependencyDto(1, 2, DependencyKind.FinishToStart, TimeSpan.FromHours(-4))],
+            HasSourceCriticalFlag: false);
+
+        var first = Analyze(schedule).Timings.Single(t => t.Uid == 1);
+
+        Assert.Equal(Monday.AddHours(8), first.Lf);
+        Assert.Equal(Monday, first.Ls);
+    }
+
+    [Fact]
     public void Source_critical_flags_are_used_as_given()
     {
         var schedule = new ParsedSchedule(new ProjectInfoDto("计划", ""),

@@ -60,6 +60,9 @@ internal static class WorkingCalendar
     /// <summary>从 <paramref name="from"/> 起回退指定的工作时长。</summary>
     public static DateTime Subtract(DateTime from, TimeSpan workMinutes)
     {
+        // A negative amount, such as a lead on a link, moves forward by the same working time.
+        if (workMinutes < TimeSpan.Zero)
+            return Advance(from, workMinutes.Negate());
         var remaining = (long)workMinutes.TotalMinutes;
         var cursor = from;
         while (remaining > 0)
