@@ -385,7 +385,7 @@ internal static partial class GanttHtmlRenderer
             ? ScheduleVisualization.Shell.WbsGrouper.CodeLabel(tasksByUid[rows[anchor].TaskUid])
             : GroupTitleAt(groups, anchor);
         AppendGapIfFirstInGroup(sb, k, col, top, anchors, stageRowIndexes, rowH, alt);
-        sb.Append($"<div class=\"wcell lvl{col} {alt}\" style=\"top:{top:0.###}px;height:{height:0.###}px\" title=\"")
+        sb.Append(string.Create(CultureInfo.InvariantCulture, $"<div class=\"wcell lvl{col} {alt}\" style=\"top:{top:0.###}px;height:{height:0.###}px\" title=\""))
           .Append(Html(title)).Append("\"><span class=\"ct\">")
           .Append(Html(title)).Append("</span></div>");
     }
@@ -416,7 +416,7 @@ internal static partial class GanttHtmlRenderer
         {
             return;
         }
-        sb.Append($"<div class=\"wgap {alt}\" style=\"top:{groupTop:0.###}px;height:{(top - groupTop):0.###}px\"></div>");
+        sb.Append(string.Create(CultureInfo.InvariantCulture, $"<div class=\"wgap {alt}\" style=\"top:{groupTop:0.###}px;height:{(top - groupTop):0.###}px\"></div>"));
     }
 
     private static bool ShouldFillGroupGap(

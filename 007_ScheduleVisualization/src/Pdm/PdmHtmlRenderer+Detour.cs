@@ -190,8 +190,8 @@ internal static partial class PdmHtmlRenderer
         {
             return plain;
         }
-        // Nothing usable: take the closest lane.
-        return lanes.OrderBy(l => Math.Abs(l - y)).First();
+        // Nothing usable: take the closest lane, ties to the larger y as above.
+        return ordered[0];
     }
 
     // Lanes of an ordered candidate list that lie inside a rectangle band, in the list's

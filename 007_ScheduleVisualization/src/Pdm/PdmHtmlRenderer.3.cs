@@ -414,5 +414,5 @@ internal static partial class PdmHtmlRenderer
         ascending is var (_, n) && n < before
             && (descending is not var (_, n2) || n < n2)
                 ? ascending
-                : descending;
+                : descending is var (_, d) && d < before ? descending : null;
 }

@@ -156,11 +156,10 @@ internal static class ScaleMarkup
 
     private static void AppendLine(StringBuilder sb, ChartCoordinateMapper mapper, DateTime time, string cssClass)
     {
-        // Grid lines use the same percentage positioning as the demo bars. The title uses
-        // yyyy-MM-dd under the current culture.
-        double left = mapper.XOf(time) / mapper.ContentWidth * 100;
+        // Grid lines use the mapper's expression, like the scale blocks and SVG lines, so they
+        // stay aligned at any zoom. The title uses yyyy-MM-dd under the current culture.
         sb.Append("<div class=\"").Append(cssClass).Append("\" title=\"").Append(time.ToString("yyyy-MM-dd")).Append("\" style=\"left:")
-          .Append(left.ToString("0.###", CultureInfo.InvariantCulture)).Append("%\"></div>");
+          .Append(mapper.XExpr(time)).Append("\"></div>");
     }
 
     // 每条纵线用 transform:translateX(expr) 定位，expr 为坐标映射器给出的 calc() 表达式。

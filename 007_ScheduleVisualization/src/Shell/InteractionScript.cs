@@ -12,9 +12,10 @@ namespace ScheduleVisualization.Shell
         /// <summary>生成统一脚本文本。</summary>
         public static string Build()
         {
-            // Scroll sync marks the panel being written, so the scroll event it fires does not
-            // echo back. Positions are stored under keys suffixed with the data-doc attribute of
-            // .app, so each document restores its own position, and storage errors are ignored.
+            // Scroll sync marks the panel being written when its position changes, and that
+            // panel's next scroll event clears the mark instead of echoing back. Positions are
+            // stored under keys suffixed with the data-doc attribute of .app, so each document
+            // restores its own position, and storage errors are ignored.
             // Zoom is a pixels-per-day value clamped to 1..30 with a base of 10. So svSetZoom(150)
             // sets 15, and each Ctrl+wheel notch moves 0.5 and is reported to the WebView2 host as
             // a rounded percent: 10.5 gives 105. The wheel listener is non-passive so that
@@ -23,7 +24,7 @@ namespace ScheduleVisualization.Shell
             // U+0001, U+0002 and U+0003 open a bad span, open a good span and close a span.
             // Splitter dragging keeps the left panel at least 170 px and at most 45% of .gantt.
             return "(function(){"
-                + "function sync(a,b){return function(){if(a.__syncing)return;b.__syncing=true;b.scrollTop=a.scrollTop;b.__syncing=false;};}"
+                + "function sync(a,b){return function(){if(a.__syncing){a.__syncing=false;return;}var o=b.scrollTop;b.scrollTop=a.scrollTop;b.__syncing=b.scrollTop!==o;};}"
                 + "var l=document.querySelector('.left'),r=document.querySelector('.right');"
                 + "if(l&&r){l.addEventListener('scroll',sync(l,r));r.addEventListener('scroll',sync(r,l));}"
                 + "var app=document.querySelector('.app'),doc=app?app.getAttribute('data-doc'):'';"
