@@ -47,7 +47,7 @@ internal sealed class DesktopUriLauncher : IUriLauncher
         try
         {
             // 委托操作系统按默认关联应用程序打开 URI（显式 shell 执行）
-            Process.Start(BuildStartInfo(uri));
+            Process.Start(BuildStartInfo(uri))?.Dispose();
             // True only means the shell accepted the request, not that a program actually showed
             // the address.
             return true;
