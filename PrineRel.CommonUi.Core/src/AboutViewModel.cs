@@ -5,12 +5,8 @@ using PrineRel.CommonUi.Abstractions;
 namespace PrineRel.CommonUi.Core;
 
 /// <summary>
-/// 【关于】组合（S-2）的视图模型——串起来的唯一承载者（DESIGN.md §2.12 / §D.41）。
-/// 由壳经 <see cref="IRequestView{TRequest,TResult}"/>（<see cref="AboutContent"/>）创建、喂给
-/// <c>AboutView</c>（§D.35.2：包级 <c>ViewFor&lt;AboutViewModel&gt;</c> 已接协议——壳只挂视图、
-/// 不复述）。身份屏"单一变更面"（§D.38）：再版资料 = <see cref="Author"/> = 空 profile
-/// （<see cref="AuthorProfile.HasContent"/> 恒假 → 影夹不出现；S-1 消费者从空起步的固有空态）；
-/// <see cref="AiDevText"/> = 身份句常量（init=release；富内容随 4.1 再版，不在本组合预支静态值）。
+/// 【关于】弹窗的视图模型：由宿主以 <see cref="AboutContent"/> 创建，交给 <c>AboutWindow</c> 展示。
+/// <see cref="Author"/> 缺省为 <see cref="AuthorProfile.Default"/>；<see cref="AiDevText"/> 为身份句常量。
 /// </summary>
 public sealed class AboutViewModel
 {
@@ -23,7 +19,7 @@ public sealed class AboutViewModel
 	private readonly IClipboardWriter _clipboard;
 	private readonly IUriLauncher _uriLauncher;
 
-	/// <summary>公开构造：作者档案缺省（再版边界，§D.38）。</summary>
+	/// <summary>公开构造：作者档案取缺省值。</summary>
 	public AboutViewModel(
 		AboutContent content,
 		IResourceUriProvider assets,
@@ -33,7 +29,7 @@ public sealed class AboutViewModel
 	{
 	}
 
-	/// <summary>测试/徽标边界重载：注入作者档案与徽标 URI（再版或替换时无需改组合本身）。</summary>
+	/// <summary>测试重载：注入作者档案（替换时无需改视图模型本身）。</summary>
 	internal AboutViewModel(
 		AboutContent content,
 		IResourceUriProvider assets,
@@ -51,21 +47,19 @@ public sealed class AboutViewModel
 		_clipboard = clipboard;
 		_uriLauncher = uriLauncher;
 		Author = author;
-		// 声明顺序即展示顺序 = 固定顺序（S-2 情形 B）：初始化至写就、无运行时变化。
-		var contacts = new List<ContactRow>();
+		// 声明顺序即展示顺序：初始化时写定，无运行时变化。
 		// Rows are built once from the author's channels in their given order and never added or
 		// removed later, so a row's reference stays stable for SetFeedback's identity match.
-		contacts.AddRange(author.Channels.Select(channel => new ContactRow(channel)));
-		Contacts = new ReadOnlyCollection<ContactRow>(contacts);
+		Contacts = new ReadOnlyCollection<ContactRow>(author.Channels.Select(channel => new ContactRow(channel)).ToList());
 	}
 
 	/// <summary>窗口标题。</summary>
 	public string WindowTitle => _content.WindowTitle;
 
-	/// <summary>产品名（与标题同源，S-0）。</summary>
+	/// <summary>产品名（与标题同源）。</summary>
 	public string ProductName => _content.ProductName;
 
-	/// <summary>版本串（与标题同串，S-0）。</summary>
+	/// <summary>版本串（与标题同串）。</summary>
 	public string VersionText => _content.ProductVersion;
 
 	/// <summary>
@@ -73,16 +67,16 @@ public sealed class AboutViewModel
 	/// </summary>
 	public string Description => _content.Description;
 
-	/// <summary>身份句（核心常量；富内容随 4.1 再版）。</summary>
-	public string AiDevText => "Powered by WorkBuddy × DeepSeek —— 智能体 AI 编程";
+	/// <summary>身份句（核心常量）。</summary>
+	public string AiDevText => AboutDefaults.AiDevText;
 
-	/// <summary>身份句品牌色小块（协议图标；资源与色初始化至写就，随授权入真徽标）。</summary>
-	public string AiDevIconResource => _assets.For("ai-dev-icon.png");
+	/// <summary>身份句旁的小图标资源。</summary>
+	public string AiDevIconResource => _assets.For(AboutDefaults.AiDevIconFileName);
 
-	/// <summary>创作者资料（控制台与关于供"作者"镜像 / 社区聚合消费的唯一来源，F-3）。</summary>
+	/// <summary>作者资料（关于弹窗中"作者"一栏的唯一来源）。</summary>
 	public AuthorProfile Author { get; }
 
-	/// <summary>作者联系条目（F-2）；声明顺序固定不变（固定顺序路由规则入码）。</summary>
+	/// <summary>作者联系条目；声明顺序固定不变。</summary>
 	public IReadOnlyList<ContactRow> Contacts { get; }
 
 	/// <summary>
@@ -116,7 +110,7 @@ public sealed class AboutViewModel
 		{
 			return ContactActionResolver.MailOpenedFeedback;
 		}
-		// 默认邮件客户端未绑定（U-3）：点击能响应即可——退路是把地址留在剪贴板。
+		// 默认邮件客户端未绑定：点击能响应即可——退路是把地址留在剪贴板。
 		if (!_clipboard.TryCopy(address))
 		{
 			return ContactActionResolver.CopyFailedFeedback;

@@ -5,7 +5,7 @@ using PrineRel.CommonUi.Abstractions;
 namespace PrineRel.CommonUi.Core;
 
 /// <summary>
-/// 一条联系条目：值即整行（U-3）；复制/发信后的反馈与指针指在本行上的动作提示均仅观测字段（非交互显示，F-2）。
+/// 一条联系条目：值即整行；复制/发信后的反馈与指针指在本行上的动作提示均仅观测字段（非交互显示）。
 /// </summary>
 public sealed class ContactRow : INotifyPropertyChanged
 {
@@ -19,17 +19,17 @@ public sealed class ContactRow : INotifyPropertyChanged
 		_channel = channel;
 	}
 
-	/// <summary>渠道标签（F-2）。</summary>
+	/// <summary>渠道标签。</summary>
 	public string Label => _channel.Label;
 
-	/// <summary>渠道值（主屏可见，F-2）。</summary>
+	/// <summary>渠道值（主屏可见）。</summary>
 	public string Value => _channel.Value;
 
-	/// <summary>渠道类型（F-2）。</summary>
+	/// <summary>渠道类型。</summary>
 	public ContactChannelKind Kind => _channel.Kind;
 
 	/// <summary>
-	/// 最近一次动作在本行的反馈（"已复制" / 失败或退路说明）；每行先清空再重算；未发生前为空——仅供控制台回读的观测字段（非交互显示，F-2）。
+	/// 最近一次动作在本行的反馈（"已复制" / 失败或退路说明）；每行先清空再重算；未发生前为空——仅供回读的观测字段（非交互显示）。
 	/// </summary>
 	public string Feedback
 	{
@@ -49,12 +49,12 @@ public sealed class ContactRow : INotifyPropertyChanged
 		}
 	}
 
-	/// <summary>不净增通知（红线5）：反馈回读与指针动作提示之刷新路径；接线后由壳桥消费（进入自动化树的生长点）。</summary>
+	/// <summary>属性变更通知：反馈回读的刷新路径。</summary>
 	public event PropertyChangedEventHandler? PropertyChanged;
 
-	/// <summary>动作提示（U-3 点击能响应即可——指在行上即为"能点被响应"的可读承诺）：邮箱条目为发邮件、其余为复制；随 <see cref="Kind"/> 只读派生，无运行时变化。</summary>
+	/// <summary>动作提示（点击能响应即可——指在行上即为"能点被响应"的可读承诺）：邮箱条目为发邮件、其余为复制；随 <see cref="Kind"/> 只读派生，无运行时变化。</summary>
 	public string DisplayText => Kind == ContactChannelKind.OpenMail ? ContactActionResolver.MailHint : ContactActionResolver.CopyHint;
 
-	/// <summary>控制台回读。</summary>
+	/// <summary>回读文本。</summary>
 	public override string ToString() => Label + " " + DisplayText;
 }

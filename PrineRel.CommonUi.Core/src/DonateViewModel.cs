@@ -5,26 +5,25 @@ using PrineRel.CommonUi.Abstractions;
 namespace PrineRel.CommonUi.Core;
 
 /// <summary>
-/// 【打赏】组合（B-4 / §D.35.2）的视图模型——列表、选中与金额文案的唯一承载者（F-6）。
-/// 列表项始终可见（F-2 · U-1 皱纹 8：从不禁用）；选中以微光回显（值变更名 <c>SelectedTier</c> → <c>UiStateMark.SpotlightName</c>，F-5）；提示句随选中实时派发（F-6）。
-/// 蒙层只盖媒体/桥接/取证（见模块 README 分层表），与本模型正交。
+/// 【打赏】弹窗的视图模型——列表、选中与金额文案的唯一承载者。
+/// 列表项始终可见（从不禁用）；选中经 <see cref="SelectedTier"/> 的变更通知回显；提示句随选中实时派发。
 /// </summary>
 public sealed class DonateViewModel : INotifyPropertyChanged
 {
 	private readonly DonationCatalog _catalog;
 	private DonationTier? _selectedTier;
 
-	/// <summary>由画像注册经 <see cref="IRequestView{TRequest,TResult}"/>（<see cref="DonateContent"/>）创建。</summary>
+	/// <summary>以打赏目录创建。</summary>
 	public DonateViewModel(DonationCatalog catalog)
 	{
 		ArgumentNullException.ThrowIfNull(catalog);
 		_catalog = catalog;
 	}
 
-	/// <summary>打赏档位（F-6）。</summary>
+	/// <summary>打赏档位。</summary>
 	public IReadOnlyList<DonationTier> Tiers => _catalog.Tiers;
 
-	/// <summary>当前选中档位；null = 未选（F-6 · F-5）。</summary>
+	/// <summary>当前选中档位；null = 未选。</summary>
 	public DonationTier? SelectedTier
 	{
 		get => _selectedTier;
@@ -44,16 +43,16 @@ public sealed class DonateViewModel : INotifyPropertyChanged
 		}
 	}
 
-	/// <summary>是否已选中某金额（F-6 · U-1）。</summary>
+	/// <summary>是否已选中某金额。</summary>
 	public bool HasSelection => _selectedTier is not null;
 
-	/// <summary>微信二维码资源（F-7）：选中档位附带的二维码，缺省回退目录默认——二维码近况靠将来替换这一枚单一资源（未决#4）。</summary>
+	/// <summary>微信二维码资源：选中档位附带的二维码，缺省回退目录默认。</summary>
 	public string WechatQrResource => _selectedTier?.WechatQrResource ?? _catalog.DefaultWechatQrResource;
 
-	/// <summary>支付宝二维码资源（F-7）：口径同微信二维码。</summary>
+	/// <summary>支付宝二维码资源：口径同微信二维码。</summary>
 	public string AlipayQrResource => _selectedTier?.AlipayQrResource ?? _catalog.DefaultAlipayQrResource;
 
-	/// <summary>提示句（B-4：「请使用微信或支付宝扫码支付 {金额}」 / 未选「请选择打赏金额」——F-6）；派生态、同步派发；冻结措辞。</summary>
+	/// <summary>提示句（「请使用微信或支付宝扫码支付 {金额}」 / 未选「请选择打赏金额」）；派生态、同步派发；冻结措辞。</summary>
 	public string PromptText => _selectedTier is null
 		? "请选择打赏金额"
 		: "请使用微信或支付宝扫码支付 " + DonationTier.FormatAmount(_selectedTier.Amount);
