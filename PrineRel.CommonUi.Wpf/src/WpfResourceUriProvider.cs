@@ -5,7 +5,7 @@ using PrineRel.CommonUi.Abstractions;
 namespace PrineRel.CommonUi.Wpf;
 
 /// <summary>
-/// Descriptor resource URIs whose pack root is the WPF assembly's own AssemblyName,
+/// Resource URIs whose pack root is the WPF assembly's own AssemblyName,
 /// joined to its Assets folder. The URI is derived from the running assembly's own
 /// name at the call site rather than a per-consumer constant, so the assets stay
 /// local to the module no matter which application hosts it.
@@ -21,12 +21,8 @@ internal sealed class WpfResourceUriProvider : IResourceUriProvider
     /// The result is an absolute pack URI into this assembly's Assets folder, so callers build
     /// images from it with UriKind.Absolute.
     /// </summary>
-    public string For(string fileName)
-    {
-        string assemblyName = AssemblyNameOf(typeof(WpfResourceUriProvider));
-        return $"pack://application:,,,/{assemblyName}" +
-               ";component/Assets/" + fileName;
-    }
+    public string For(string fileName) =>
+        $"pack://application:,,,/{AssemblyNameOf(typeof(WpfResourceUriProvider))};component/Assets/{fileName}";
 
     internal static string AssemblyNameOf(Type type) =>
         NormalizeAssemblyName(type.Assembly.GetName().Name);
