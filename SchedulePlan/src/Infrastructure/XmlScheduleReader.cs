@@ -72,7 +72,7 @@ internal static class XmlScheduleReader
         var company = ReadDirectText(root, "Company");
         var currentDate = ReadDate(root, "CurrentDate");
         // Missing, non-numeric or non-positive values default to 480 minutes, i.e. 8 hours.
-        var minutesPerDay = TryReadInt(root, "MinutesPerDay", out var minutes) && minutes > 0 ? minutes : 480;
+        var minutesPerDay = TryReadInt(root, "MinutesPerDay", out var minutes) && minutes > 0 ? minutes : ScheduleDefaults.MinutesPerDay;
         return new ProjectInfoDto(title, company, currentDate, minutesPerDay);
     }
 
