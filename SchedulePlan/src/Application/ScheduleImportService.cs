@@ -9,9 +9,8 @@ namespace SchedulePlan.Application;
 /// <summary>
 /// 把 <see cref="IScheduleImportService"/> 的契约实现为「读字节 → 猜编码 → 解 XML → 落类型」；
 /// 文件不存在 / 读写被拒以本模块的 <see cref="ScheduleIssueKind.FileNotFound"/> 
-/// 单件 <see cref="ScheduleParseStatus.Failed"/> 结果返回——绝不冒出操作系统的异常串给用户
-/// （sc:001 CV5）。<para>
-/// 同时在成功的 Success / SuccessWithIssues 分支上发布 <see cref="ScheduleOpenedEvent"/>（ADR-0012）。
+/// 单件 <see cref="ScheduleParseStatus.Failed"/> 结果返回——绝不冒出操作系统的异常串给用户。<para>
+/// 同时在成功的 Success / SuccessWithIssues 分支上发布 <see cref="ScheduleOpenedEvent"/>。
 /// 设为 fire-and-forget：导入是同步调用，不等待通知订阅者。
 /// </para></summary>
 public sealed class ScheduleImportService : IScheduleImportService
@@ -19,7 +18,7 @@ public sealed class ScheduleImportService : IScheduleImportService
     private readonly IMediator _mediator;
 
     /// <summary>
-    /// 经构造函数注入 <see cref="IMediator"/>（ADR-0007）。
+    /// 经构造函数注入 <see cref="IMediator"/>。
     /// </summary>
     public ScheduleImportService(IMediator mediator)
     {
@@ -54,7 +53,7 @@ public sealed class ScheduleImportService : IScheduleImportService
         }
         catch (System.Xml.XmlException xmlEx)
         {
-            // 内容根本非 XML：同样走单件 ScheduleIssue，不把 XmlException 泄漏给 UI（sc:001 CV5）。
+            // 内容根本非 XML：同样走单件 ScheduleIssue，不把 XmlException 泄漏给 UI。
             return Failed(ScheduleIssueKind.NotXmlContent, $"文件内容不是有效的 XML，无法解析：{xmlEx.Message}");
         }
 
@@ -104,7 +103,7 @@ public sealed class ScheduleImportService : IScheduleImportService
             {
                 // Trace output is the only record of the failure. The import result stays
                 // successful.
-                System.Diagnostics.Trace.WriteLine($"[SchedulePlan] ScheduleOpenedEvent 发布失败: {ex}");
+                Trace.WriteLine($"[SchedulePlan] ScheduleOpenedEvent 发布失败: {ex}");
             }
         });
     }

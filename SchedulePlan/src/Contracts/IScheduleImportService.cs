@@ -1,7 +1,7 @@
 namespace SchedulePlan.Contracts;
 
 /// <summary>
-/// 导入服务契约：在 <c>SchedulePlan.Contracts</c> 中声明、在 <c>SchedulePlan.Application</c> 实现（ADR-0007）。
+/// 导入服务契约：在 <c>SchedulePlan.Contracts</c> 中声明、在 <c>SchedulePlan.Application</c> 实现。
 /// </summary>
 public interface IScheduleImportService
 {

@@ -1,7 +1,7 @@
 namespace SchedulePlan.Contracts;
 
 /// <summary>
-/// 解析的总体状态（sc:001 C9）。
+/// 解析的总体状态。
 /// 「成功但有问题」是一项一等的状态 —— 软性错误仅产生
 /// <see cref="ScheduleIssue"/> 条目而不影响解析整个文件；各个调用者读取对自己来说重要的
 /// issue，并告诉用户具体的原因。
@@ -33,13 +33,13 @@ public sealed record ScheduleParseResult(
 /// </summary>
 public enum ScheduleIssueKind
 {
-    /// <summary>源文件不存在 / 读写被拒绝（ADR-0005 §Error handling）。消息为中文，
+    /// <summary>源文件不存在 / 读写被拒绝。消息为中文，
     /// 在本模块边界产生，避免把操作系统异常串原样交给用户。</summary>
     FileNotFound,
     NotXmlContent,
 
     /// <summary>无有效的 <c>&lt;Project&gt;</c> 文档根。
-    /// 此种情形使用失败的 <see cref="ScheduleParseResult"/> 经 <c>Issues</c> 返回，不抛异常（ADR-0005 §Error handling）。</summary>
+    /// 此种情形使用失败的 <see cref="ScheduleParseResult"/> 经 <c>Issues</c> 返回，不抛异常。</summary>
     MissingProjectRoot,
 
     /// <summary>存在 Project 根但无任何有效的 Task。</summary>

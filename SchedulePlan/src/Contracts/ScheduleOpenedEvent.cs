@@ -3,7 +3,7 @@ using MediatR;
 namespace SchedulePlan.Contracts;
 
 /// <summary>
-/// 计划文件导入完成后发布的事件（ADR-0012）。
+/// 计划文件导入完成后发布的事件。
 /// 任意成功导入都发布；失败态（文件不存在、非 XML、无 Project 根等）不发布。
 /// </summary>
 /// <param name="FilePath">导入的计划文件完整路径。</param>

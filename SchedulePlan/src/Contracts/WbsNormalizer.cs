@@ -1,8 +1,7 @@
 namespace SchedulePlan.Contracts;
 
 /// <summary>
-/// 把原始 <see cref="TaskDto"/> 集合转成 <see cref="WbsModel"/>，并选取 WBS 的来源
-///（sc:002 C1）。
+/// 把原始 <see cref="TaskDto"/> 集合转成 <see cref="WbsModel"/>，并选取 WBS 的来源。
 /// </summary>
 public static class WbsNormalizer
 {
@@ -67,7 +66,6 @@ public static class WbsNormalizer
             // 摘要行沿用其编号层级。叶节点取决于是否为 SummaryAnchored：
             //   * 是 → 叶节点挂在最近的祖先锚之下，深度为锚的层级 +1；
             //   * 否 → 沿用编号层级。
-            // 判据所在位置见 ADR-0040 §3。
             if (kind != WbsSource.SummaryAnchored || task.IsSummary)
             {
                 return Segments(code);
@@ -78,7 +76,7 @@ public static class WbsNormalizer
             return AnchorChildDepth(code, anchorCodes);
         }
 
-        // —— 无编号（ADR-0040 §6）——
+        // —— 无编号 ——
         // 摘要行取其大纲层级（至少为 1）；无编号的叶节点深度为 0。
         return task.IsSummary ? Math.Max(1, task.OutlineLevel) : 0;
     }

@@ -1,8 +1,8 @@
 namespace SchedulePlan.Contracts;
 
 /// <summary>
-/// 工作分解之树是从什么推导出来的（ADR-0040）。一颗树，多种推导方法 —— 即
-/// <c>WbsModel.Source</c> 字段（ADR-0039）。
+/// 工作分解之树是从什么推导出来的。一颗树，多种推导方法 —— 即
+/// <c>WbsModel.Source</c> 字段。
 /// </summary>
 public enum WbsSource
 {
