@@ -3,7 +3,7 @@ using SchedulePlan.Contracts;
 namespace ScheduleAnalysis.Domain;
 
 /// <summary>
-/// 关键路径求解器（后向 CPM）：把按强度指标导出的任务（参与方）与依赖（边）求解为一组按
+/// 关键路径求解器（后向 CPM）：把参与计算的任务（参与方）与依赖（边）求解为一组按
 /// 拓扑序排列的时间参数
 ///
 /// <para>
@@ -11,7 +11,7 @@ namespace ScheduleAnalysis.Domain;
 /// </para>
 ///
 /// <para>
-/// 纯计算核心：输入为强度指标导出的任务（参与方）与依赖（边），输出按拓扑序排列的求解结果或循环依赖说明。
+/// 纯计算核心：输入为参与计算的任务（参与方）与依赖（边），输出按拓扑序排列的求解结果或循环依赖说明。
 /// </para>
 /// </summary>
 internal static class CriticalPathSolver
@@ -80,7 +80,7 @@ internal static class CriticalPathSolver
     }
 
     /// <summary>
-    /// 过滤出两端均在参与方集合（强度指标约束的任务）内的依赖边
+    /// 过滤出两端均在参与方集合内的依赖边
     /// </summary>
     private static List<DependencyDto> ActiveEdgesOnly(
         IReadOnlyList<DependencyDto> edges,
@@ -180,9 +180,7 @@ internal static class CriticalPathSolver
     {
         foreach (var edge in edges)
         {
-            var predecessor = byUid[edge.PredecessorUid];
-
-            NarrowPredecessor(edge, predecessor, ls, lf);
+            NarrowPredecessor(edge, byUid[edge.PredecessorUid], ls, lf);
         }
     }
 
@@ -255,16 +253,16 @@ internal static class CriticalPathSolver
         int uid,
         (DateTime? PredLs, DateTime? PredLf) candidate)
     {
-        if (candidate.PredLs is { } ls_)
+        if (candidate.PredLs is { } candidateLs)
         {
             // Folding with Min keeps the tightest bound across all successor edges, whatever order
             // they come in.
-            ls[uid] = Min(ls[uid], ls_);
+            ls[uid] = Min(ls[uid], candidateLs);
         }
 
-        if (candidate.PredLf is { } lf_)
+        if (candidate.PredLf is { } candidateLf)
         {
-            lf[uid] = Min(lf[uid], lf_);
+            lf[uid] = Min(lf[uid], candidateLf);
         }
     }
 
@@ -324,7 +322,7 @@ internal static class CriticalPathSolver
     }
 
     private static DateTime? Min(DateTime? current, DateTime candidate) =>
-        current is { } root && candidate >= root ? root : candidate;
+        current is { } existing && candidate >= existing ? existing : candidate;
 
     /// <summary>
     /// Kahn 拓扑排序；剩余入度非0的任务表示存在循环

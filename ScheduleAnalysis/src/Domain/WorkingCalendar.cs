@@ -13,11 +13,11 @@ internal static class WorkingCalendar
     public static bool IsWorkDay(DateTime date) => date.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday);
 
     /// <summary>从 <paramref name="from"/> 起推进指定的工作时长（8 小时制）。</summary>
-    public static DateTime Advance(DateTime from, TimeSpan workMinutes)
+    public static DateTime Advance(DateTime from, TimeSpan workTime)
     {
         // Fractional minutes are truncated, so a duration of 59.9 seconds advances nothing and
         // returns from unchanged; zero or negative durations also return from as is.
-        var remaining = (long)workMinutes.TotalMinutes;
+        var remaining = (long)workTime.TotalMinutes;
         var cursor = from;
         while (remaining > 0)
         {
@@ -58,12 +58,12 @@ internal static class WorkingCalendar
     }
 
     /// <summary>从 <paramref name="from"/> 起回退指定的工作时长。</summary>
-    public static DateTime Subtract(DateTime from, TimeSpan workMinutes)
+    public static DateTime Subtract(DateTime from, TimeSpan workTime)
     {
         // A negative amount, such as a lead on a link, moves forward by the same working time.
-        if (workMinutes < TimeSpan.Zero)
-            return Advance(from, workMinutes.Negate());
-        var remaining = (long)workMinutes.TotalMinutes;
+        if (workTime < TimeSpan.Zero)
+            return Advance(from, workTime.Negate());
+        var remaining = (long)workTime.TotalMinutes;
         var cursor = from;
         while (remaining > 0)
         {
