@@ -1,6 +1,7 @@
 using System.Text;
 using SchedulePlan.Contracts;
 using ScheduleAnalysis.Contracts;
+using ScheduleVisualization.Shell;
 
 namespace ScheduleVisualization.Pdm;
 
@@ -13,13 +14,13 @@ internal static partial class PdmHtmlRenderer
 {
     // 逐任务元素：<g> 带 pdm-node/critical/st-* 组合 class 与 data-uid；里程碑为菱形 polygon，
     // 其余为高 72 的矩形。标签均为纯转义文本。
-    private static void AppendNode(System.Text.StringBuilder sb, PdmNode node, bool isCritical, double y, int minutesPerDay, PdmBuildOptions buildOptions, TaskDto task, TaskTiming timing)
+    private static void AppendNode(StringBuilder sb, PdmNode node, bool isCritical, double y, int minutesPerDay, PdmBuildOptions buildOptions, TaskDto task, TaskTiming timing)
     {
-        var construct = Px(node.Xpx);
+        var xExpr = Px(node.Xpx);
         var tip = NodeTooltipAttribute(node, task, timing, isCritical, minutesPerDay, buildOptions);
-        var klass = NodeClass(node.IsMilestone, isCritical, buildOptions, task);
+        var cssClass = NodeClass(node.IsMilestone, isCritical, buildOptions, task);
         var name = task.Name ?? string.Empty;
-        sb.Append($"<g class=\"{klass}\" data-uid=\"{node.TaskUid}\"");
+        sb.Append($"<g class=\"{cssClass}\" data-uid=\"{node.TaskUid}\"");
         sb.Append(" tabindex=\"0\" role=\"button\" aria-label=\"");
         sb.Append(Html(name));
         sb.Append("\"");
@@ -30,26 +31,26 @@ internal static partial class PdmHtmlRenderer
             // Milestones are drawn in a fixed 72 px row slot, with the diamond's centre at
             // mid-height and its top and bottom points 8 px above and below, so it lines up
             // vertically with the rectangles in the same row.
-            var cy = Num(y + 72.0 / 2.0);
-            var top = Num(y + 72.0 / 2.0 - 8.0);
-            var bottom = Num(y + 72.0 / 2.0 + 8.0);
+            var cy = Num(y + PdmLayoutEngine.NodeHeightPx / 2.0);
+            var top = Num(y + PdmLayoutEngine.NodeHeightPx / 2.0 - 8.0);
+            var bottom = Num(y + PdmLayoutEngine.NodeHeightPx / 2.0 + 8.0);
             var left = Num(8.0);
             var right = Num(MilestoneRightTipOffsetPx);
             // Points go left tip, top, right tip, bottom, with x measured from 0. The horizontal
             // position comes only from the translateX style, so every shape and text in the node
             // shares one offset expression.
             sb.Append($"<polygon points=\"0,{cy} {left},{top} {right},{cy} {left},{bottom}\" class=\"box\"");
-            sb.Append(" style=\"transform:translateX(" + construct + ")\"/>");
+            sb.Append(" style=\"transform:translateX(" + xExpr + ")\"/>");
         }
         else
         {
             // The rectangle height of 72 must match the text baselines at y+15, 30, 45 and 60 in
             // AppendNodeText. Changing one without the others pushes labels outside the box.
             sb.Append(
-                $"<rect class=\"box\" x=\"0\" y=\"{Num(y)}\" width=\"{Num(node.WidthPx / 1.0)}\" height=\"{Num(72.0)}\" style=\"transform:translateX({construct})\"/>");
+                $"<rect class=\"box\" x=\"0\" y=\"{Num(y)}\" width=\"{Num(node.WidthPx)}\" height=\"{Num(PdmLayoutEngine.NodeHeightPx)}\" style=\"transform:translateX({xExpr})\"/>");
         }
 
-        AppendNodeText(sb, node, task, timing, minutesPerDay, buildOptions, construct, y);
+        AppendNodeText(sb, node, task, timing, minutesPerDay, buildOptions, xExpr, y);
         sb.Append("</g>");
     }
 
@@ -80,14 +81,14 @@ internal static partial class PdmHtmlRenderer
     };
 
     // 节点标签：名称行 + 日期行 + 工期行 + 尾行；里程碑不在节点内绘制标签。
-    private static void AppendNodeText(System.Text.StringBuilder sb, PdmNode node, TaskDto task, TaskTiming timing, int minutesPerDay, PdmBuildOptions buildOptions, string xExpr, double y)
+    private static void AppendNodeText(StringBuilder sb, PdmNode node, TaskDto task, TaskTiming timing, int minutesPerDay, PdmBuildOptions buildOptions, string xExpr, double y)
     {
         if (node.IsMilestone)
         {
             return;
         }
 
-        var textX = Num(8.0);
+        var textX = Num(PdmLayoutEngine.NodePadX);
         // node.Name is used here, while the aria-label uses task.Name. A null name shows "(未命名)"
         // on screen but gives an empty aria-label.
         var name = node.Name ?? "(未命名)";
@@ -100,7 +101,7 @@ internal static partial class PdmHtmlRenderer
 
     // 标签分段绘制（Plain=原色，Early/Late 包在 tspan 中按方向着色），全部纯转义。
 
-    private static void AppendSegmentLine(System.Text.StringBuilder sb, string cls, string textX, double y, string xExpr, System.Collections.Generic.IReadOnlyList<PdmSegment> segments)
+    private static void AppendSegmentLine(StringBuilder sb, string cls, string textX, double y, string xExpr, IReadOnlyList<PdmSegment> segments)
     {
         sb.Append($"<text class=\"{cls}\" x=\"{textX}\" y=\"{Num(y)}\" style=\"transform:translateX({xExpr})\">");
         foreach (var seg in segments)
@@ -111,7 +112,7 @@ internal static partial class PdmHtmlRenderer
         sb.Append("</text>");
     }
 
-    private static void AppendSegment(System.Text.StringBuilder sb, PdmSegment segment)
+    private static void AppendSegment(StringBuilder sb, PdmSegment segment)
     {
         // Plain text is written without a tspan. Early and Late segments are wrapped in a tspan
         // that carries the tone class. All text is HTML-escaped either way.
@@ -129,13 +130,12 @@ internal static partial class PdmHtmlRenderer
     // 里程碑名称：渲染在节点框外、水平居中（text-anchor=middle），类名 pdm-msname，
     // 纵向位置由 PdmLayoutEngine.MilestoneNameY 按节点顶端推算。
     // ---------------------------------------------------------------------
-    private static void AppendMilestoneNames(System.Text.StringBuilder sb, PdmLayout layout)
+    private static void AppendMilestoneNames(StringBuilder sb, PdmLayout layout)
     {
-        const double time_band_height_px = 22.0;
         // Node y positions are relative to their band, so this running baseline starts below the
         // 22 px time band and grows by each band's height. This assumes the node y passed to
         // AppendNode comes from the same offset, or the names drift away from their diamonds.
-        var sub_baseline_y = time_band_height_px;
+        var bandTopY = HeaderRowPx;
         foreach (var band in layout.Bands)
         {
             for (var sub = 0; sub < band.SubBands.Count; sub++)
@@ -151,9 +151,9 @@ internal static partial class PdmHtmlRenderer
 
                     // The name's y position is worked out from the node's top edge and not stored
                     // on the node. For example, a band starting at 22 with NodeTopY 40 gives a
-                    // node_top of 62.
-                    var node_top = sub_baseline_y + PdmLayoutEngine.NodeTopY(band, sub, node.RowIndex);
-                    var y = PdmLayoutEngine.MilestoneNameY(node_top);
+                    // nodeTop of 62.
+                    var nodeTop = bandTopY + PdmLayoutEngine.NodeTopY(band, sub, node.RowIndex);
+                    var y = PdmLayoutEngine.MilestoneNameY(nodeTop);
                     var name = node.Name ?? "(未命名)";
                     // x=8 is the diamond's top and bottom vertex. With text-anchor=middle, the
                     // name is centred over the diamond, and the same translateX as the node moves
@@ -163,24 +163,24 @@ internal static partial class PdmHtmlRenderer
                 }
             }
 
-            sub_baseline_y += PdmLayoutEngine.BandHeightPx(band);
+            bandTopY += PdmLayoutEngine.BandHeightPx(band);
         }
     }
 
     // tooltip：复用 TaskTipBuilder.Build 与 Serialize；无提示时不输出 data-tip。
     private static string NodeTooltipAttribute(PdmNode node, TaskDto task, TaskTiming timing, bool isCritical, int minutesPerDay, PdmBuildOptions buildOptions)
     {
-        var input = new ScheduleVisualization.Shell.TaskTipInput(task, node.Start, node.Finish, node.IsMilestone, false, isCritical, timing, buildOptions.ReportDate, minutesPerDay);
-        var tip = ScheduleVisualization.Shell.TaskTipBuilder.Build(buildOptions.TooltipKind, input);
+        var input = new TaskTipInput(task, node.Start, node.Finish, node.IsMilestone, false, isCritical, timing, buildOptions.ReportDate, minutesPerDay);
+        var tip = TaskTipBuilder.Build(buildOptions.TooltipKind, input);
         // Only a non-null tip produces the attribute. The serialized string is placed inside
         // double quotes as it is, so Serialize must return text that is already attribute-safe.
-        return tip is { } t ? " data-tip=\"" + ScheduleVisualization.Shell.TaskTipBuilder.Serialize(t) + "\"" : string.Empty;
+        return tip is { } t ? " data-tip=\"" + TaskTipBuilder.Serialize(t) + "\"" : string.Empty;
     }
 
     // ---------------------------------------------------------------------
     // legend：图例条目（名称/色块 swatch）与浮层。
     // ---------------------------------------------------------------------
-    private static System.Collections.Generic.IEnumerable<(string Name, string Swatch, string Extra)> LegendItems(bool showActualProgress)
+    private static IEnumerable<(string Name, string Swatch, string Extra)> LegendItems(bool showActualProgress)
     {
         yield return ("作业节点", "background:var(--sv-panel);border:1px solid var(--sv-month)", string.Empty);
         yield return ("关键路径", "background:var(--sv-panel);border:2px solid var(--sv-critical)", string.Empty);
@@ -199,7 +199,7 @@ internal static partial class PdmHtmlRenderer
         yield return ("依赖连线", "background:var(--sv-muted)", "lg-pipe");
     }
 
-    private static void AppendLegend(System.Text.StringBuilder sb, PdmBuildOptions buildOptions)
+    private static void AppendLegend(StringBuilder sb, PdmBuildOptions buildOptions)
     {
         sb.Append("<div id=\"sv-legend\"><div class=\"lg-t\">图例</div>");
         foreach (var (name, swatch, extra) in LegendItems(buildOptions.ShowActualProgress))
