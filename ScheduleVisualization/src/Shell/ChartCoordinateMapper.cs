@@ -12,7 +12,7 @@ namespace ScheduleVisualization.Shell
         public const string PxPerDayVar = "--sv-pd";
 
         /// <summary>同一内容的完整长度值（calc(var(--sv-pd) * 1px)），绝对坐标一律用长度 calc 得出，杜绝 px*变量=无效单元。</summary>
-        public const string PxPerDayLengthVar = ChartCoordinateMapper.PxPerDayVar + "x";
+        public const string PxPerDayLengthVar = PxPerDayVar + "x";
 
         /// <summary>一天 1440 分钟。</summary>
         private const double MinutesPerDay = 1440d;
@@ -44,21 +44,21 @@ namespace ScheduleVisualization.Shell
             {
                 throw new ArgumentException("内容宽度必须大于左右留白之和", nameof(contentWidthPx));
             }
-            this._rangeStart = rangeStart;
-            this._rangeEnd = rangeEnd;
+            _rangeStart = rangeStart;
+            _rangeEnd = rangeEnd;
             // Example: a 731-day range on 4000 px with no gutters gives 4000 / 1052640 ≈ 0.0038 px
             // per minute, about 5.472 px per day.
-            this._pxPerMinute = plotWidth / totalMinutes;
-            this._contentWidthPx = contentWidthPx;
-            this._leftGutterPx = leftGutterPx;
-            this._plotRightGutterPx = rightGutterPx;
+            _pxPerMinute = plotWidth / totalMinutes;
+            _contentWidthPx = contentWidthPx;
+            _leftGutterPx = leftGutterPx;
+            _plotRightGutterPx = rightGutterPx;
         }
 
         public double PxPerMinute
         {
             get
             {
-                return this._pxPerMinute;
+                return _pxPerMinute;
             }
         }
 
@@ -67,7 +67,7 @@ namespace ScheduleVisualization.Shell
         {
             get
             {
-                return this._contentWidthPx;
+                return _contentWidthPx;
             }
         }
 
@@ -76,7 +76,7 @@ namespace ScheduleVisualization.Shell
         {
             get
             {
-                return this._contentWidthPx - this._leftGutterPx - this._plotRightGutterPx;
+                return _contentWidthPx - _leftGutterPx - _plotRightGutterPx;
             }
         }
 
@@ -85,7 +85,7 @@ namespace ScheduleVisualization.Shell
         {
             get
             {
-                return this._leftGutterPx;
+                return _leftGutterPx;
             }
         }
 
@@ -93,7 +93,7 @@ namespace ScheduleVisualization.Shell
         {
             get
             {
-                return this._rangeStart;
+                return _rangeStart;
             }
         }
 
@@ -102,7 +102,7 @@ namespace ScheduleVisualization.Shell
         {
             get
             {
-                return this._pxPerMinute * ChartCoordinateMapper.MinutesPerDay;
+                return _pxPerMinute * MinutesPerDay;
             }
         }
 
@@ -111,14 +111,14 @@ namespace ScheduleVisualization.Shell
         {
             get
             {
-                return (this._rangeEnd - this._rangeStart).TotalDays;
+                return (_rangeEnd - _rangeStart).TotalDays;
             }
         }
 
         /// <summary>起点起的天数（小数）。</summary>
         public double DaysFromStart(DateTime time)
         {
-            return (time - this._rangeStart).TotalDays;
+            return (time - _rangeStart).TotalDays;
         }
 
         /// <summary>时间点绝对坐标 = 左缘留白 + (t - start) × pxPerMinute；按基准像素算出。</summary>
@@ -126,7 +126,7 @@ namespace ScheduleVisualization.Shell
         {
             // This is base-scale pixels fixed at construction. It does not follow zoom, unlike
             // XExpr.
-            return (this._leftGutterPx + ((time - this._rangeStart).TotalMinutes * this._pxPerMinute));
+            return (_leftGutterPx + ((time - _rangeStart).TotalMinutes * _pxPerMinute));
         }
 
         /// <summary>绝对坐标反推时间。</summary>
@@ -134,7 +134,7 @@ namespace ScheduleVisualization.Shell
         {
             // This is the inverse of XOf, so TimeAt(XOf(t)) returns t up to floating-point
             // rounding.
-            return this._rangeStart.AddMinutes((x - this._leftGutterPx) / this._pxPerMinute);
+            return _rangeStart.AddMinutes((x - _leftGutterPx) / _pxPerMinute);
         }
 
         /// <summary>
@@ -146,41 +146,41 @@ namespace ScheduleVisualization.Shell
             // Emits, for example, ":root{--sv-pd:5.472;--sv-pdx:calc(var(--sv-pd) * 1px)}". Zoom
             // rewrites only --sv-pd. Every expression multiplies the length --sv-pdx by a unitless
             // day count, so the result stays a valid length.
-            return ":root{" + ChartCoordinateMapper.PxPerDayVar + ":" + Num(this.PxPerDay) + ";"
-                + ChartCoordinateMapper.PxPerDayLengthVar + ":calc(var(" + ChartCoordinateMapper.PxPerDayVar + ") * 1px)}";
+            return ":root{" + PxPerDayVar + ":" + Num(PxPerDay) + ";"
+                + PxPerDayLengthVar + ":calc(var(" + PxPerDayVar + ") * 1px)}";
         }
 
         /// <summary>时间点在标尺内的绝对 x 坐标表达式（各时间轴壳共用此同一套表达式）。</summary>
         public string XExpr(DateTime time)
         {
             // The gutter stays fixed in pixels while the day term scales with zoom.
-            return "calc(" + Num(this._leftGutterPx) + "px + var(" + ChartCoordinateMapper.PxPerDayLengthVar + ") * " + Num(this.DaysFromStart(time)) + ")";
+            return "calc(" + Num(_leftGutterPx) + "px + var(" + PxPerDayLengthVar + ") * " + Num(DaysFromStart(time)) + ")";
         }
 
         /// <summary>自起点起若干天（小数）的绝对坐标表达式。</summary>
         public string DaysExpr(double days)
         {
-            return "calc(" + Num(this._leftGutterPx) + "px + var(" + ChartCoordinateMapper.PxPerDayLengthVar + ") * " + Num(days) + ")";
+            return "calc(" + Num(_leftGutterPx) + "px + var(" + PxPerDayLengthVar + ") * " + Num(days) + ")";
         }
 
         /// <summary>时间跨度像素量表达式（供条带/区块/标记等按天跨度定宽的元素）。</summary>
         public string SpanExpr(DateTime from, DateTime to)
         {
-            return this.SpanDaysExpr((to - from).TotalDays);
+            return SpanDaysExpr((to - from).TotalDays);
         }
 
         public string LeftGutterCss
         {
             get
             {
-                return Num(this._leftGutterPx) + "px";
+                return Num(_leftGutterPx) + "px";
             }
         }
 
         /// <summary>指定天数跨度的像素量表达式。</summary>
         public string SpanDaysExpr(double days)
         {
-            return "calc(var(" + ChartCoordinateMapper.PxPerDayLengthVar + ") * " + Num(days) + ")";
+            return "calc(var(" + PxPerDayLengthVar + ") * " + Num(days) + ")";
         }
 
         /// <summary>画布总宽表达式（左右留白 + 全程天数伸展量）。</summary>
@@ -188,7 +188,7 @@ namespace ScheduleVisualization.Shell
         {
             // Both gutters form one fixed pixel term. The rest stretches over TotalDays at the
             // current zoom.
-            return "calc(" + Num(this._leftGutterPx + this._plotRightGutterPx) + "px + var(" + ChartCoordinateMapper.PxPerDayLengthVar + ") * " + Num(this.TotalDays) + ")";
+            return "calc(" + Num(_leftGutterPx + _plotRightGutterPx) + "px + var(" + PxPerDayLengthVar + ") * " + Num(TotalDays) + ")";
         }
 
         /// <summary>坐标表达式加/减一个固定像素偏移（避免单位不匹配的量纲运算）。</summary>
