@@ -14,24 +14,24 @@ internal static class GanttLayoutEngine
     public const double RowHeightPx = 26.0;
 
     /// <summary>Page pixels per day at 100% zoom (the designed rule).</summary>
-    public const double PxPerDay = 10.0;
+    public const double PxPerDay = ChartMetrics.PxPerDay;
 
     /// <summary>
     /// Zoom percentages outside this range are clamped in ComputeAxis, so 5% lays out as 10% and
     /// 500% as 300%.
     /// </summary>
-    public const double MinZoomPercent = 10.0;
-    public const double MaxZoomPercent = 300.0;
+    public const double MinZoomPercent = ChartMetrics.MinZoomPercent;
+    public const double MaxZoomPercent = ChartMetrics.MaxZoomPercent;
 
     /// <summary>
     /// Page pixels reserved left of the time axis; the mapper receives it as the left inset.
     /// </summary>
-    public const double LeftGutterPx = 130.0;
+    public const double LeftGutterPx = ChartMetrics.LeftGutterPx;
 
     /// <summary>
     /// Page pixels reserved right of the time axis so end labels have room.
     /// </summary>
-    public const double RightGutterPx = 200.0;
+    public const double RightGutterPx = ChartMetrics.RightGutterPx;
 
     public static GanttLayout Build(ParsedSchedule schedule, int wbsLevel, double zoomPercent = 100.0)
     {
