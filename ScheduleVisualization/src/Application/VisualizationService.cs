@@ -9,7 +9,7 @@ using System.Text;
 namespace ScheduleVisualization.Application;
 
 // 应用层图表服务。GUI 只依赖它(契约在 Contracts/IVisualizationService.cs),
-// 保证界面层不直接接触 DOM 生成。AoA 视图留待 M6。
+// 保证界面层不直接接触 DOM 生成。AoA 视图尚未提供。
 public sealed class VisualizationService : IVisualizationService
 {
     /// <summary>

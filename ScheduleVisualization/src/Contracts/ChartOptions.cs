@@ -1,6 +1,6 @@
 namespace ScheduleVisualization.Contracts;
 
-// 当前图表视图。AOA 自 M6 接入。
+// 当前图表视图。AOA 尚未接入。
 public enum ChartViewKind
 {
     Gantt,

@@ -7,7 +7,7 @@ namespace ScheduleVisualization.Pdm;
 internal static partial class PdmHtmlRenderer
 {
     /// <summary>
-    /// Pass 5 — per-group turn placement. Within each group of links sharing a predecessor,
+    /// Per-group turn placement. Within each group of links sharing a predecessor,
     /// tries moving a member's turn x to a candidate column inside its usable intervals,
     /// keeping a move only when the member's geometry stays valid and the group's crossing
     /// count drops.
@@ -198,7 +198,7 @@ internal static partial class PdmHtmlRenderer
     }
 
     /// <summary>
-    /// Pass 4 — fan-out exit swap. For each eligible fan-out group that has crossings, the
+    /// Fan-out exit swap. For each eligible fan-out group that has crossings, the
     /// members' exit offsets are mirrored (member k takes member n-1-k's exit) and the result
     /// is kept only when the global cost gate accepts it.
     /// </summary>
