@@ -519,9 +519,9 @@ internal static class PdmLayoutEngine
         var offset = rowIndex * NodeHeightPx;
         // The rowGaps bound keeps a row index past the last gap from reading out of range; those
         // rows add only node height.
-        for (var rowIndex2 = 0; rowIndex2 < rowIndex && rowIndex2 < rowGaps.Count; rowIndex2++)
+        for (var gapIndex = 0; gapIndex < rowIndex && gapIndex < rowGaps.Count; gapIndex++)
         {
-            offset += rowGaps[rowIndex2];
+            offset += rowGaps[gapIndex];
         }
 
         return offset;
@@ -576,7 +576,7 @@ internal static class PdmLayoutEngine
             }
         }
 
-        // Clearance runs before contiguity. The contiguity search checks candidates with Ac5Clean
+        // Clearance runs before contiguity. The contiguity search checks candidates with ClearanceKeepsRows
         // and rejects any layout that clearance would change again.
         EnforceCrossColumnClearance(dependencies, predsOf, layers, rowMaxLayer, rowOfUid);
         EnforceBranchContiguity(members, dependencies, predsOf, succsOf, layers, rowMaxLayer, rowOfUid);
@@ -1243,7 +1243,7 @@ internal static class PdmLayoutEngine
         var merged = MergeRowOf(stateRow, assign);
         // Full acceptance also requires the layout to be unchanged by clearance, and that no other
         // branch goes from not failing to failing.
-        return Ac5Clean(merged, ctx) && !BreaksAnyVerdict(stateRow, merged, ctx);
+        return ClearanceKeepsRows(merged, ctx) && !BreaksAnyVerdict(stateRow, merged, ctx);
     }
 
     internal static bool AcceptsBasic(Branch branch, Dictionary<int, int> assign, IReadOnlyDictionary<int, int> stateRow, BandContext ctx)
@@ -1251,7 +1251,7 @@ internal static class PdmLayoutEngine
         var merged = MergeRowOf(stateRow, assign);
         // Basic acceptance means the branch becomes contiguous, no in-band edge spans more than 2
         // rows, and no fan-out that was within its span limit exceeds it.
-        return EvaluateBranch(branch, merged, ctx).Satisfied && Ac1Holds(merged, ctx) && Ac2NotDegraded(stateRow, merged, ctx);
+        return EvaluateBranch(branch, merged, ctx).Satisfied && LinkRowDeltasWithinLimit(merged, ctx) && SuccessorSpansNotDegraded(stateRow, merged, ctx);
     }
 
     private static Dictionary<int, int> MergeRowOf(IReadOnlyDictionary<int, int> stateRow, Dictionary<int, int> assign)
@@ -1266,11 +1266,11 @@ internal static class PdmLayoutEngine
     }
 
     /// <summary>子泳道内每条依赖边两端的行差不超过 2。</summary>
-    private static bool Ac1Holds(IReadOnlyDictionary<int, int> rowOf, BandContext ctx)
+    private static bool LinkRowDeltasWithinLimit(IReadOnlyDictionary<int, int> rowOf, BandContext ctx)
     {
         foreach (var dep in ctx.Dependencies)
         {
-            if (dep.PredecessorUid != dep.SuccessorUid && ctx.PredsOf.ContainsKey(dep.PredecessorUid) && ctx.PredsOf.ContainsKey(dep.SuccessorUid) && Math.Abs(rowOf[dep.PredecessorUid] - rowOf[dep.SuccessorUid]) > 2)
+            if (dep.PredecessorUid != dep.SuccessorUid && ctx.PredsOf.ContainsKey(dep.PredecessorUid) && ctx.PredsOf.ContainsKey(dep.SuccessorUid) && Math.Abs(rowOf[dep.PredecessorUid] - rowOf[dep.SuccessorUid]) > NearRowDeltaLimit)
             {
                 return false;
             }
@@ -1279,7 +1279,7 @@ internal static class PdmLayoutEngine
         return true;
     }
 
-    private static bool Ac2NotDegraded(IReadOnlyDictionary<int, int> before, IReadOnlyDictionary<int, int> after, BandContext ctx)
+    private static bool SuccessorSpansNotDegraded(IReadOnlyDictionary<int, int> before, IReadOnlyDictionary<int, int> after, BandContext ctx)
     {
         foreach (var (uid, successors) in ctx.SuccsOf)
         {
@@ -1326,7 +1326,7 @@ internal static class PdmLayoutEngine
         return MaxSuccessorClusterSpan(successors.Count, sameLayerCount.Values.Max());
     }
 
-    private static bool Ac5Clean(IReadOnlyDictionary<int, int> candidate, BandContext ctx)
+    private static bool ClearanceKeepsRows(IReadOnlyDictionary<int, int> candidate, BandContext ctx)
     {
         var rowOfCopy = new Dictionary<int, int>(candidate);
         // Clearance runs on copies, so this check never changes the real layout.

@@ -169,18 +169,18 @@ internal static class ScaleMarkup
     {
         // Height is written with the invariant culture so a decimal comma never reaches the SVG
         // attribute.
-        string height0 = height.ToString("0.###", CultureInfo.InvariantCulture);
+        string heightText = height.ToString("0.###", CultureInfo.InvariantCulture);
         foreach (var date in boundaries)
-            sb.Append("<line x1=\"0\" y1=\"0\" x2=\"0\" y2=\"").Append(height0)
+            sb.Append("<line x1=\"0\" y1=\"0\" x2=\"0\" y2=\"").Append(heightText)
               .Append("\" style=\"transform:translateX(").Append(mapper.XExpr(date))
               .Append(")\" stroke=\"var(--sv-month)\" stroke-width=\"2\"/>");
         foreach (var date in anchors)
-            sb.Append("<line x1=\"0\" y1=\"0\" x2=\"0\" y2=\"").Append(height0)
+            sb.Append("<line x1=\"0\" y1=\"0\" x2=\"0\" y2=\"").Append(heightText)
               .Append("\" style=\"transform:translateX(").Append(mapper.XExpr(date))
               .Append(")\" stroke=\"var(--sv-grid)\" stroke-width=\"1\"/>");
         // The end line reuses the month-line stroke so the axis end looks like a month boundary.
         if (axisEnd is DateTime end)
-            sb.Append("<line x1=\"0\" y1=\"0\" x2=\"0\" y2=\"").Append(height0)
+            sb.Append("<line x1=\"0\" y1=\"0\" x2=\"0\" y2=\"").Append(heightText)
               .Append("\" style=\"transform:translateX(").Append(mapper.XExpr(end))
               .Append(")\" stroke=\"var(--sv-month)\" stroke-width=\"2\"/>");
     }
