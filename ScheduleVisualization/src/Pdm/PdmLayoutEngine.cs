@@ -1503,7 +1503,7 @@ internal static class PdmLayoutEngine
             : null;
         var plannedText = plannedPercent.HasValue ? TaskTipBuilder.PercentText(plannedPercent.Value) : MissingValue;
         // Planned percent above actual means the task is behind (Late); below means ahead (Early).
-        var actualTone = plannedPercent.HasValue ? ToneOf(plannedPercent.Value.CompareTo((double)actualPercent)) : PdmTone.None;
+        var actualTone = plannedPercent.HasValue ? ToneOf(plannedPercent.Value.CompareTo(actualPercent)) : PdmTone.None;
         return
         [
             new PdmSegment(PlannedPrefix + WordSeparator + plannedText, PdmTone.None),

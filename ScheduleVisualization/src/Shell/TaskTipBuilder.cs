@@ -152,7 +152,7 @@ internal static class TaskTipBuilder {
 		var actualValue = PercentText(input.Task.PercentComplete);
 		// When the planned percent is above the actual percent the task is behind and marked bad;
 		// when it is below, it is marked good.
-		var tone = planned is { } filledValue ? ToneCode(filledValue.CompareTo((double)input.Task.PercentComplete)) : null;
+		var tone = planned is { } filledValue ? ToneCode(filledValue.CompareTo(input.Task.PercentComplete)) : null;
 		rows.Add((ProgressLabel, $"{PlannedLabel}{WordSeparator}{plannedValue}{SegmentSeparator}{Tone($"{ActualLabel} {actualValue}", tone)}"));
 	}
 
