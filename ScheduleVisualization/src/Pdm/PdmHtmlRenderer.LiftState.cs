@@ -11,9 +11,9 @@ internal static partial class PdmHtmlRenderer
                                                       LinkDetour[] Detours, double[] AccessDy);
 
     /// <summary>
-    /// The fixed inputs one lateral-link lift pass works from: the planned links, their
-    /// main-channel buckets, the node anchors, the band boundaries, the gap-0 clearance
-    /// margin, the ungapped column, the priority count, and box 0's size. The handler reads
+    /// The fixed inputs one lateral-link lift pass works from: the planned links, the group's
+    /// members, the node anchors, the corridor label bands, and the baselines a lift must not
+    /// worsen (minimum parallel gap, ungapped crossings, group crossings, line-box clearance). The handler reads
     /// and rewrites the per-link geometry arrays a <see cref="LiftTrial"/> carries — this
     /// record stays loop-constant.
     /// </summary>
