@@ -1,7 +1,3 @@
-using System.Collections.Generic;
-using ScheduleAnalysis;
-using SchedulePlan;
-
 namespace ScheduleVisualization.Pdm;
 
 /// <summary>

@@ -1,7 +1,3 @@
-using ScheduleAnalysis.Contracts;
-using ScheduleVisualization.Shell;
-using SchedulePlan.Contracts;
-
 namespace ScheduleVisualization.Pdm;
 
 /// <summary>
