@@ -194,18 +194,18 @@ internal sealed class AdSlotPresenter
     {
         switch (message)
         {
-            case "sv-ad-ready":
+            case AdProtocol.Ready:
                 // Only Loading moves to Shown. A late ready after Failed or Dismissed does not
                 // bring the ad back, though it still completes the wait.
                 if (State == AdSlotState.Loading)
                     SetState(AdSlotState.Shown);
                 _settled.TrySetResult();
                 break;
-            case "sv-ad-fail":
+            case AdProtocol.Fail:
                 SetState(AdSlotState.Failed);
                 _settled.TrySetResult();
                 break;
-            case "sv-ad-close":
+            case AdProtocol.Close:
                 Dismiss();
                 break;
             default:

@@ -30,8 +30,8 @@ internal sealed partial class AdWindow : Window, IAdPageBridge
         InitializeComponent();
 
         // 初始尺寸；显形时按主窗口重新摆位
-        Width = 375;
-        Height = 310;
+        Width = AdWindowSpec.Width;
+        Height = AdWindowSpec.Height;
 
         // 浏览器默认底色透明，背景交给页面自己绘制
         AdView.DefaultBackgroundColor = System.Drawing.Color.Transparent;

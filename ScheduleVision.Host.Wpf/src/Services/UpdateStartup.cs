@@ -29,7 +29,7 @@ internal static class UpdateStartup
             return false;
         }
 
-        UpdateApplier commit = new(
+        UpdateApplier applier = new(
             replacer: new AtomicFileReplacer(),
             processes: new SystemProcessController(),
             signal: new PollingUpdateSignal(PollInterval),
@@ -37,7 +37,7 @@ internal static class UpdateStartup
             targetFileName: TargetFileName,
             eventLog: new FileUpdateEventLog(userDataRoot));
         // Apply runs synchronously; the caller should end the process after this returns true.
-        commit.Apply(request);
+        applier.Apply(request);
         return true;
     }
 
