@@ -15,7 +15,7 @@ public partial class App : System.Windows.Application
     /// </summary>
     private ServiceProvider? _serviceProvider;
 
-    protected override void OnStartup(System.Windows.StartupEventArgs e)
+    protected override void OnStartup(StartupEventArgs e)
     {
         // 更新器模式：以更新器身份启动时不显示主窗口，只执行更新步骤后退出。
         if (UpdateStartup.TryRunUpdaterMode(
@@ -79,8 +79,8 @@ public partial class App : System.Windows.Application
     {
         // The cutoff is captured before Task.Run so files written by this session after the task
         // starts are not treated as legacy.
-        DateTime startedAtUtc = System.DateTime.UtcNow;
-        _ = System.Threading.Tasks.Task.Run(() =>
+        DateTime startedAtUtc = DateTime.UtcNow;
+        _ = Task.Run(() =>
         {
             try
             {
@@ -89,7 +89,7 @@ public partial class App : System.Windows.Application
                     startedAtUtc);
                 Console.Error.WriteLine($"检查页清理：删除历史文件 {removed} 个");
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Console.Error.WriteLine($"检查页清理异常：{ex}");
             }
@@ -99,7 +99,7 @@ public partial class App : System.Windows.Application
     /// <summary>
     /// 启动时在后台检查更新；更新已应用时退出当前程序。
     /// </summary>
-    private async System.Threading.Tasks.Task CheckForUpdatesAsync()
+    private async Task CheckForUpdatesAsync()
     {
         try
         {
@@ -110,7 +110,7 @@ public partial class App : System.Windows.Application
                 Shutdown();
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Any exception is recorded and swallowed here, since the call is fire-and-forget and
             // nothing else would observe it.
@@ -119,7 +119,7 @@ public partial class App : System.Windows.Application
         }
     }
 
-    protected override void OnExit(System.Windows.ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         // 退出时再做一次空 log 目录清理，兜住启动期清理之后才建出的目录。
         PublishDirCleaner.TryRemoveEmptyLogDirectory(AppContext.BaseDirectory);

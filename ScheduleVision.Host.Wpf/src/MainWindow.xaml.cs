@@ -110,7 +110,7 @@ public partial class MainWindow : Window
     {
         // The chart gets its own user data folder. The ad environment uses "WebView2-ad"
         // separately, so the two browsers do not share profile state.
-        string userData = System.IO.Path.Combine(MainViewModel.UserDataRoot, "WebView2");
+        string userData = Path.Combine(MainViewModel.UserDataRoot, "WebView2");
         Directory.CreateDirectory(userData);
         CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, userData, null);
         await ChartView.EnsureCoreWebView2Async(env);
@@ -282,7 +282,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            ChartView.DefaultBackgroundColor = ScheduleVision.Host.Wpf.Ads.AdPageRenderer.ToDrawingColor(
+            ChartView.DefaultBackgroundColor = AdPageRenderer.ToDrawingColor(
                 _viewModel.ThemePageBackground);
         }
         catch (Exception ex)
