@@ -21,14 +21,14 @@ internal static class AdPageRenderer
     internal const string PageBaseUrl = "https://www.adhost.example/jd_ad.html";
 
     /// <summary>
-    /// Any theme other than Light maps to the dark class, so new theme kinds render dark until they
-    /// are mapped here.
+    /// Any theme other than Work (the light theme) maps to the dark class, so new theme kinds render
+    /// dark until they are mapped here.
     /// </summary>
     internal static string ThemeClassFor(ThemeKind theme) =>
         theme == ThemeKind.Work ? LightThemeClass : DarkThemeClass;
 
     /// <summary>
-    /// Light gets multiply so the white card blends into a light canvas. Every other theme gets
+    /// Work (light) gets multiply so the white card blends into a light canvas. Every other theme gets
     /// normal.
     /// </summary>
     internal static string BlendModeFor(ThemeKind theme) =>
